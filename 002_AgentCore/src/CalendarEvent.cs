@@ -1,0 +1,28 @@
+using System;
+
+namespace Agent.Core;
+
+public sealed record CalendarEvent(
+    string Id,
+    DateTimeOffset Start,
+    DateTimeOffset End,
+    string Subject,
+    string Location = "",
+    bool Private = false,
+    bool AllDay = false,
+    bool Free = false)
+{
+    /// <summary>
+    /// Negative when End is before Start; Suggest skips such events.
+    /// </summary>
+    public TimeSpan Duration => End - Start;
+}
+
+public enum AwayKind
+{
+    Locked = 1,
+    Sleep = 2,
+}
+
+/// <summary>Tidsrom med fravær.</summary>
+public sealed record AwayPeriod(DateTimeOffset Start, DateTimeOffset End, AwayKind Kind);
