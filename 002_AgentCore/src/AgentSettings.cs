@@ -4,8 +4,6 @@ using System.Text.Json.Serialization;
 namespace Agent.Core;
 
 /// Aard van de projectbron.
-public enum ProjectSourceKind { None, Folder, Csv }
-
 /// Wat in het instellingenscherm wordt ingevuld; ontbrekende velden in de JSON houden hun standaardwaarde.
 public sealed record AgentSettings
 {

@@ -18,11 +18,5 @@ public sealed record CalendarEvent(
     public TimeSpan Duration => End - Start;
 }
 
-public enum AwayKind
-{
-    Locked = 1,
-    Sleep = 2,
-}
-
 /// <summary>Tidsrom med fravær.</summary>
 public sealed record AwayPeriod(DateTimeOffset Start, DateTimeOffset End, AwayKind Kind);

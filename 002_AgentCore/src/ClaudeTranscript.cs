@@ -207,7 +207,7 @@ public static partial class ClaudeTranscript
 
     /// The numbers in a piece of text that are not part of a date, in reading order.
     private static IEnumerable<string> Numbers(string text, NumberPattern pattern) => pattern.Find(text)
-        .Where(found => !IsDate(text[found.At..], found.Name.Length) && !EndsDate(text[..found.At])).Select(found => found.Name);
+        .Where(found => !IsDate(text[found.Index..], found.Match.Length) && !EndsDate(text[..found.Index])).Select(found => found.Match);
 
     /// <summary>
     /// A four-digit match that starts with 19 or 20 and is followed by '-', '.' or '_' and a digit

@@ -48,8 +48,8 @@ public sealed class CloudCalendar(
             // read working, while an empty or unchanged value leaves the stored token as it is.
             if (newRefresh is { Length: > 0 } && newRefresh != refresh)
                 links.Save(kind, newRefresh);
-            // Any kind other than OutlookCom is read through Google.
-            return kind == CloudCalendarKind.OutlookCom
+            // Any kind other than Microsoft is read through Google.
+            return kind == CloudCalendarKind.Microsoft
                 ? await GraphAsync(access, from, to, ct)
                 : await GoogleAsync(access, from, to, ct);
         }

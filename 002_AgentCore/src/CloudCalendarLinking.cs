@@ -29,7 +29,7 @@ public sealed class CloudCalendarLinking(
             var list = new List<CloudCalendarKind>();
             // Only kinds for which CloudCalendarApps.Available is true are offered.
             list.AddRange(Enum.GetValues<CloudCalendarKind>().Where(CloudCalendarApps.Available));
-            return new Readonly<CloudCalendarKind>(list);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<CloudCalendarKind>(list);
         }
     }
 
@@ -39,7 +39,7 @@ public sealed class CloudCalendarLinking(
     /// <summary>The menu name of <paramref name="kind"/> ("Microsoft 365",
     /// "Google").</summary>
     public static string Name(CloudCalendarKind kind) =>
-        kind == CloudCalendarKind.OutlookCom ? "Microsoft 365" : "Google";
+        kind == CloudCalendarKind.Microsoft ? "Microsoft 365" : "Google";
 
     /// <summary>Start the sign-in of <paramref name="kind"/> in the
     /// browser: null when signed in, otherwise an error message (timeout,
@@ -50,7 +50,7 @@ public sealed class CloudCalendarLinking(
         {
             // The refresh token is saved and changed raised only after sign-in succeeds; a failure
             // leaves the stored link untouched.
-            var refresh = await auth.SignInAsync(kind, openBrowser, SignInTimeout);
+            var refresh = await auth.SignInAsync(kind, openBrowser, SignInTimeout, CancellationToken.None);
             links.Save(kind, refresh);
             changed();
             return null;

@@ -21,6 +21,6 @@ public sealed class CombinedCalendar(params ICalendarSource[] sources) : ICalend
             .SelectMany(l => l)
             .GroupBy(e => (e.Start.UtcTicks, e.End.UtcTicks, Subject: e.Subject.Trim().ToLowerInvariant()))
             .Select(g => g.First()));
-        return new Readonly<CalendarEvent>(merged);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<CalendarEvent>(merged);
     }
 }

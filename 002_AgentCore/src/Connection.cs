@@ -265,7 +265,7 @@ public sealed record DraftEntry(
     public IReadOnlyList<DateTimeOffset> Starts { get; init; } = Array.Empty<DateTimeOffset>();
     public DevelopmentRule? Development { get; init; }
     public IReadOnlyList<string> TestedWith { get; init; } = Array.Empty<string>();
-    public bool PossibleTest { get; init; } = false;
+    public bool PossibleTest { get; set; } = false;
     public string? Wbso { get; init; }
     public int WbsoMinutes { get; init; }
     public int WbsoDoubtMinutes { get; init; }

@@ -44,11 +44,11 @@ public static class DayBuilder
                 group.Reasons[reason] = group.Reasons.GetValueOrDefault(reason) + segment.Duration.TotalSeconds;
             var kind = manual ? DraftSourceKind.Manual
                 : fallback ? DraftSourceKind.Internal
-                : project is null ? DraftSourceKind.Outside
+                : project is null ? DraftSourceKind.None
                 : assigned.Development is not null ? DraftSourceKind.Development
                 : assigned.Learned is not null ? DraftSourceKind.Learned
                 : found is not null ? DraftSourceKind.Found
-                : DraftSourceKind.Sticky;
+                : DraftSourceKind.Continued;
             var text = kind switch
             {
                 DraftSourceKind.Found => found,
@@ -445,7 +445,7 @@ public static class DayBuilder
                     : manual ? ManualReason
                     : string.IsNullOrWhiteSpace(segment.Title) ? "Claude" : "Claude: " + segment.Title;
                 group.Reasons[reason] = group.Reasons.GetValueOrDefault(reason) + secs;
-                group.Add(segment.App, segment.Title ?? "", manual ? DraftSourceKind.Manual : fallback ? DraftSourceKind.Internal : project is null ? DraftSourceKind.Outside : assigned.Development is not null ? DraftSourceKind.Development : DraftSourceKind.Claude, secs);
+                group.Add(segment.App, segment.Title ?? "", manual ? DraftSourceKind.Manual : fallback ? DraftSourceKind.Internal : project is null ? DraftSourceKind.None : assigned.Development is not null ? DraftSourceKind.Development : DraftSourceKind.Claude, secs);
             }
         }
     }

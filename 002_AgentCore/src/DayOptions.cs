@@ -44,7 +44,7 @@ public sealed record DayOptions
     /// The day's existing daily-note hours (+ their project), allocated first so a
     /// noted project is never under-logged. Empty (default) when there's no daily note.
     /// </summary>
-    public DailyEntry Daily { get; init; } = DailyEntry.None;
+    public DailyEntry? Daily { get; init; }
 
     /// <summary>
     /// Claude-history segments, allocated right after <see cref="Daily"/>.

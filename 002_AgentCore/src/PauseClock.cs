@@ -4,12 +4,6 @@ using System.Text.Json;
 namespace Agent.Core;
 
 /// <summary>
-/// How long a pause lasts. The first two end on the clock; "until morning" ends at
-/// the next morning and resumes at 06:00 on its own.
-/// </summary>
-public enum PauseLength { Minutes15, Hour, Morning }
-
-/// <summary>
 /// Whether tracking is paused and until when, kept in a file so a pause
 /// survives a restart.
 /// </summary>

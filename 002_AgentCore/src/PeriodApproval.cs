@@ -1,21 +1,5 @@
 namespace Agent.Core;
 
-/// Where a period day stands.
-public enum PeriodDayState
-{
-    /// Nothing on the day to approve.
-    Empty,
-
-    /// Entries built from the day's activity, not yet approved.
-    Draft,
-
-    /// Approved, not locked.
-    ApprovedHere,
-
-    /// Locked — never overwritten from here.
-    Approved,
-}
-
 /// <summary>
 /// Approval of the days of a week or month at once.
 /// </summary>
@@ -101,7 +85,7 @@ public static class PeriodApproval
         // are shown instead of being rebuilt from activity.
         if (store.ApprovedAt(day) is not null || store.IsLocked(day))
         {
-            return new PeriodDay(day, store.IsLocked(day) ? PeriodDayState.Approved : PeriodDayState.ApprovedHere,
+            return new PeriodDay(day, store.IsLocked(day) ? PeriodDayState.Locked : PeriodDayState.Approved,
                                  store.Approved(day, day), 0);
         }
 

@@ -61,7 +61,7 @@ public static class WeekStrip
         {
             PeriodDayState.Locked => StripState.Locked,
             PeriodDayState.Approved => StripState.Approved,
-            PeriodDayState.Draft => day.Day == today ? StripState.Today : StripState.Draft,
+            PeriodDayState.Draft => day.Day == today ? StripState.Running : StripState.Draft,
             _ => StripState.Empty,
         },
         day.Minutes, day.UnassignedMinutes,
