@@ -36,6 +36,52 @@ internal sealed class DocumentProbe
     }
 
     /// <summary>
+    /// Het werkstuk achter het venster vooraan, of null. Paden alleen met
+    /// <see cref="AgentSettings.UseDocumentPaths"/>, onderwerpen alleen met
+    /// <see cref="AgentSettings.UseMailSubjects"/>; Chrome en Edge via de extensie.
+    /// </summary>
+    public string? Read(string app, nint window, string? title, DateTimeOffset now)
+    {
+        if (app is "chrome" or "msedge")
+            return _web?.Invoke(app);
+
+        var settings = _settings();
+        Func<string?>? read = app switch
+        {
+            "winword" when settings.UseDocumentPaths => () => OfficePath("Word.Application", a => ((dynamic)a!).ActiveDocument),
+            "excel" when settings.UseDocumentPaths => () => OfficePath("Excel.Application", a => ((dynamic)a!).ActiveWorkbook),
+            "powerpnt" when settings.UseDocumentPaths => () => OfficePath("PowerPoint.Application", a => ((dynamic)a!).ActivePresentation),
+            "explorer" when settings.UseDocumentPaths => () => ExplorerFolder(window, title),
+            "outlook" when settings.UseMailSubjects => OutlookSubject,
+            _ => null,
+        };
+        if (read is null)
+            return null;
+
+        // The same window with the same title shows the same document, so COM is asked only when
+        // one of them changes. Outlook keeps its title while another mail is selected, so it is
+        // asked every time.
+        var hallmark = $"{app} {window}";
+        if (app != "outlook" && _cached.Hallmark == hallmark && _cached.Letters == (title ?? ""))
+            return _cached.File.Length == 0 ? null : _cached.File;
+        if (_failedAt.TryGetValue(app, out var failed) && now - failed < RetryAfterFailure)
+            return null;
+
+        try
+        {
+            var document = read();
+            _cached = (title ?? "", document ?? "", hallmark);
+            return document;
+        }
+        catch (Exception)
+        {
+            // Late binding fails in many ways (COM, binder, cast); each means the same: not now.
+            _failedAt[app] = now;
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Een regel per programma: of er iets open is, of waarom het niet te lezen is.
     /// </summary>
     public static IEnumerable<string> Diagnose()
