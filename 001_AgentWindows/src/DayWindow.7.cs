@@ -40,6 +40,34 @@ public partial class DayWindow
         _afterApprove?.Invoke();
     }
 
+    /// <summary>
+    /// The tiles and the approving portion, from the rows as they stand: the draft bar says what
+    /// approving sends, the approved bar what was approved and where the next open day is.
+    /// </summary>
+    private void ShowTotal()
+    {
+        var booked = _rows.Where(r => r.HasProject).Sum(r => r.Minutes);
+        var open = _gaps.Sum(g => g.Gap.Minutes) + _rows.Where(r => !r.HasProject).Sum(r => r.Minutes);
+        BookedTile.Text = Strings.DayTotal(DayRow.Format(booked));
+        UnassignedLabel.Text = Strings.DayTileUnassigned;
+        UnassignedTile.Text = DayRow.Format(open);
+        // Open time stands out in the warning colours, as on the period window.
+        UnassignedTileBorder.Background = open > 0 ? (System.Windows.Media.Brush)FindResource("WarnSoftBrush") : null;
+        UnassignedTile.Foreground = open > 0 ? (System.Windows.Media.Brush)FindResource("WarnStrongBrush") : BookedTile.Foreground;
+
+        var done = _shownApproval is not null || _locked;
+        DraftBar.Visibility = done ? Visibility.Collapsed : Visibility.Visible;
+        ApprovedBar.Visibility = done ? Visibility.Visible : Visibility.Collapsed;
+        PrivacyText.Text = DayText.Privacy(_rows.Count(r => r.HasProject && r.Minutes > 0));
+        // A day approved before and rebuilt since is approved again.
+        ApproveButton.Content = _approvedAt is null ? Strings.DayApproveHours(DayRow.Format(booked)) : Strings.DayReapprove;
+        ApprovedText.Text = _locked && _shownApproval is null ? Strings.StateLocked : Strings.DayApprovedHours(DayRow.Format(booked));
+        ApprovedDetail.Text = _shownApproval is { } at ? "  ·  " + DayText.ApprovedAt(at, DateOnly.FromDateTime(DateTime.Today)) : "";
+        NextOpenButton.Visibility = _nextOpen is null ? Visibility.Collapsed : Visibility.Visible;
+        NextOpenButton.Content = _nextOpen is { } next
+            ? Strings.DayNextOpen(next.ToString(Strings.FormatWeekdayDayMonth, System.Globalization.CultureInfo.CurrentCulture)) : "";
+    }
+
     private void OnMeasurements(object? sender, RoutedEventArgs e) => _openMeasurements?.Invoke();
 
     private void OnSettings(object? sender, RoutedEventArgs e) => _openSettings?.Invoke();

@@ -6,9 +6,9 @@ namespace Agent.Windows;
 public sealed class ExportColumnRow
 {
     /// <summary>
-    /// Notes is the default field for a newly added row. Header and Value start empty, never null.
+    /// Description is the default field for a newly added row. Header and Value start empty, never null.
     /// </summary>
-    public ExportField Field { get; set; } = ExportField.Notes;
+    public ExportField Field { get; set; } = ExportField.Description;
 
     public string Header { get; set; } = "";
 

@@ -92,7 +92,7 @@ public partial class MeasurementsWindow : Window
     }
 
     /// Assigns the selected segments to a project and refreshes the day's time.
-    internal void AssignSelected(string projectNumber)
+    internal void AssignSelected(string? projectNumber)
     {
         _store.SetProject(SelectedKeys(), projectNumber);
         ShowLists();

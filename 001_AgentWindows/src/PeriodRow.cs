@@ -52,13 +52,13 @@ internal sealed class PeriodRow : INotifyPropertyChanged
     public string StateLabel => Day.State switch
     {
         PeriodDayState.Locked => Strings.StateLocked,
-        PeriodDayState.Submitted => Strings.StateApproved,
+        PeriodDayState.Approved => Strings.StateApproved,
         PeriodDayState.Draft => _today ? Strings.StateDraftRunning : Strings.StateDraft,
         _ => Day.UnassignedMinutes > 0 ? Strings.StateNothingAssigned : Strings.NothingMeasured,
     };
 
     /// <summary>A day that is approved or locked.</summary>
-    public bool IsDone => Day.State is PeriodDayState.Submitted or PeriodDayState.Locked;
+    public bool IsDone => Day.State is PeriodDayState.Approved or PeriodDayState.Locked;
     public bool IsDraft => Day.State == PeriodDayState.Draft;
 
     /// <summary>A draft day stands out; every other day recedes.</summary>

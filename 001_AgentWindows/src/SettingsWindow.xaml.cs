@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -40,12 +41,12 @@ public partial class SettingsWindow : Window
                     new(ExportField.ProjectNumber, Strings.FieldProjectNumber),
                     new(ExportField.ProjectName,   Strings.FieldProjectName),
                     new(ExportField.Activity,      Strings.ColActivity),
-                    new(ExportField.HoursDecimal,  Strings.FieldHours),
-                    new(ExportField.MinutesDecimal,Strings.FieldMinutes),
+                    new(ExportField.Hours,         Strings.FieldHours),
+                    new(ExportField.Minutes,       Strings.FieldMinutes),
                     new(ExportField.Duration,      Strings.FieldDuration),
                     new(ExportField.Description,   Strings.ColDescription),
                     new(ExportField.Employee,      Strings.SettingsEmployee),
-                    new(ExportField.Static,        Strings.ColFixedText),
+                    new(ExportField.Fixed,         Strings.ColFixedText),
                 ];
                 _fieldLanguage = current;
             }
@@ -53,6 +54,7 @@ public partial class SettingsWindow : Window
         }
     }
 
+    private readonly AgentSettings _settings;
     private readonly LocalStore _store;
     private readonly Action<AgentSettings> _onSaved;
     private readonly Action<string>? _onLanguage;
@@ -75,6 +77,7 @@ public partial class SettingsWindow : Window
         // Speichern-Zeile unter dem sichtbaren Bereich; der Seiteninhalt scrollt in diesem Fall
         // (ScrollViewer im Reiter)
         MaxHeight = SystemParameters.WorkArea.Height;
+        _settings = settings;
         _store = store;
         _onSaved = onSaved;
         _onLanguage = onLanguage;
@@ -96,7 +99,7 @@ public partial class SettingsWindow : Window
         BrowserCheck.IsChecked = useBrowser;
         BrowserCheck.Visibility = onBrowser == null ? Visibility.Collapsed : Visibility.Visible;
 
-        (settings.SourceKind == ProjectSourceKind.CsvFile ? CsvRadio : FolderRadio).IsChecked = true;
+        (settings.SourceKind == ProjectSourceKind.Csv ? CsvRadio : FolderRadio).IsChecked = true;
         PathBox.Text = settings.SourcePath;
         // The stored depth is forced into 1 to 3 and mapped to the item index 0 to 2. For example,
         // a depth of 5 selects index 2, which is "3".
@@ -186,11 +189,13 @@ public partial class SettingsWindow : Window
         RulesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         ColumnsGrid.CommitEdit(DataGridEditingUnit.Row, true);
         var defaultActivity = DefaultActivityBox.Text.Trim();
-        return new AgentSettings
+        // Starts from the settings given, so those the window doesn't show (ShowBudgets,
+        // ExtraWorkFromMail, ExtraWorkByEmployee) survive a save.
+        return _settings with
         {
             SourceKind = PathBox.Text.Trim().Length == 0
                 ? ProjectSourceKind.None
-                : CsvRadio.IsChecked == true ? ProjectSourceKind.CsvFile : ProjectSourceKind.Folder,
+                : CsvRadio.IsChecked == true ? ProjectSourceKind.Csv : ProjectSourceKind.Folder,
             SourcePath = PathBox.Text.Trim(),
             FolderDepth = DepthBox.SelectedIndex + 1,
             Examples = new[] { Example1.Text, Example2.Text, Example3.Text }
@@ -435,7 +440,7 @@ public partial class SettingsWindow : Window
 
     /// <summary>Wie IntBoxProblem, für die Zeiten.</summary>
     internal static string? TimeBoxProblem(TextBox box)
-        => !InputText.TryTime(box.Text) ? Strings.SettingsInvalidTime : null;
+        => box.Text.Trim().Length > 0 && DayPlan.ParseTime(box.Text) is null ? Strings.SettingsInvalidTime : null;
 
     private void OnCancel(object sender, RoutedEventArgs e) => Close();
 

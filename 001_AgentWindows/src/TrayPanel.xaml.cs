@@ -203,9 +203,9 @@ public partial class TrayPanel
     /// <summary>
     /// Pausing does not close the panel, so the new state can be refreshed in place.
     /// </summary>
-    private void OnPause15(object sender, RoutedEventArgs e) => _actions.Pause(PauseLength.Fifteen);
+    private void OnPause15(object sender, RoutedEventArgs e) => _actions.Pause(PauseLength.Minutes15);
     private void OnPauseHour(object sender, RoutedEventArgs e) => _actions.Pause(PauseLength.Hour);
-    private void OnPauseTomorrow(object sender, RoutedEventArgs e) => _actions.Pause(PauseLength.Tomorrow);
+    private void OnPauseTomorrow(object sender, RoutedEventArgs e) => _actions.Pause(PauseLength.UntilTomorrow);
     private void OnResume(object sender, RoutedEventArgs e) => _actions.Resume();
 
     /// <summary>
