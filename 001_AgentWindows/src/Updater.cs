@@ -6,7 +6,7 @@ namespace Agent.Windows;
 internal sealed class Updater(Agent.Core.FileLog log)
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string RunValue = "Cybedor";
+    internal const string RunValue = "Cybedor";
 
     /// <summary>Name of the environment variable for pointing a single process at another update feed.</summary>
     public const string SourceVariable = "CYBEDOR_UPDATE_SOURCE";
