@@ -1,6 +1,7 @@
 // The stand-in for the company's central server: the agent's calls under api/agent/, on
 // loopback, with its state in memory. central.json beside it holds the enrolment codes with
-// their seats, the tenant's policy and the days already in the company's package.
+// their seats (and which user is the tenant's admin), the tenant's policy and the days already in
+// the company's package.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -34,8 +35,17 @@ app.MapPost("api/agent/enroll", (JsonObject body) =>
     }
 });
 
-app.MapGet("api/agent/policy", (HttpRequest request) =>
-    Device(request) is null ? Results.Unauthorized() : Results.Json(policy));
+// The policy carries the locked days and whether the device's user is the admin; the projects are
+// left out while the version the agent sent is still current.
+app.MapGet("api/agent/policy", (HttpRequest request, int projectsVersion = 0) =>
+{
+    if (Device(request) is not { } token) return Results.Unauthorized();
+    var answer = policy.DeepClone().AsObject();
+    answer["lockedDays"] = new JsonArray(locked.Select(d => (JsonNode?)d).ToArray());
+    answer["admin"] = (bool?)devices[token]["admin"] ?? false;
+    if (projectsVersion >= (int)policy["projectsVersion"]!) answer.Remove("projects");
+    return Results.Json(answer);
+});
 
 app.MapPut("api/agent/days/{day}", (string day, HttpRequest request, JsonNode upload) =>
 {
@@ -61,6 +71,7 @@ app.MapPost("api/agent/extra-work", (HttpRequest request, JsonNode proposal) =>
 
 app.MapPost("api/agent/portal", (HttpRequest request) =>
     Device(request) is not { } token ? Results.Unauthorized()
+        : (bool?)devices[token]["admin"] != true ? Results.StatusCode(StatusCodes.Status403Forbidden)
         : Results.Content($"<!doctype html><title>Portal</title><h1>{System.Net.WebUtility.HtmlEncode((string?)devices[token]["tenant"])}</h1>", "text/html"));
 
 app.Run();

@@ -55,6 +55,17 @@ public sealed class ConnectionTests : IDisposable
         Assert.False(_connection.MayMeasure);
     }
 
+    [Fact]
+    public async Task The_first_sync_locks_the_days_the_policy_names()
+    {
+        await EnrollAsync("--koppel", _url, "DEMO-1234");
+
+        await _connection.SyncAsync(new AgentSettings());
+
+        // Nothing was uploaded, so no 409 could lock it: only the policy did.
+        Assert.True(_store.IsLocked(new DateOnly(2025, 1, 6)));
+    }
+
     private async Task<int> EnrollAsync(params string[] args)
     {
         var (server, code) = EnrollOutcome.ParseArgs(args)!.Value;
