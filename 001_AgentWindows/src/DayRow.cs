@@ -18,6 +18,8 @@ internal sealed class DayRow : INotifyPropertyChanged
     private bool _extra;
     private bool _highlighted;
     private bool _dimmed;
+    private bool _canBeExtra;
+    private BudgetView? _budget;
 
     public DayRow(List<ProjectChoice> choices, ProjectChoice choice, IReadOnlyList<string> activities,
         string activity, int minutes, string description, string reasons, bool extra)
@@ -120,9 +122,9 @@ internal sealed class DayRow : INotifyPropertyChanged
         (Choice.Project?.Number ?? "") != DraftKey.Project || Activity != DraftKey.Activity
         || Description != DraftDescription || Minutes != DraftMinutes || ExtraByHand || WbsoDecision is not null;
 
-    public bool CanBeExtra { get; set; }
+    public bool CanBeExtra { get => _canBeExtra; set => Set(ref _canBeExtra, value); }
     /// <summary>The budget left on the row's project, shown on its first row only.</summary>
-    public BudgetView? Budget { get; set; }
+    public BudgetView? Budget { get => _budget; set => Set(ref _budget, value); }
 
     public bool IsHighlighted { get => _highlighted; set => Set(ref _highlighted, value); }
     public bool IsDimmed { get => _dimmed; set => Set(ref _dimmed, value); }

@@ -122,7 +122,8 @@ public partial class DayWindow
         foreach (var row in _rows)
             row.CanBeExtra = row.Choice.Project is { } budgetProject && countedOn.Contains(budgetProject.Number);
         var budgets = _store.Budgets();
-        if (budgets.Count == 0)
+        // The budget column stays empty while the settings (or the company's policy) turn it off.
+        if (budgets.Count == 0 || !_settings().ShowBudgets)
         {
             foreach (var row in _rows)
                 row.Budget = null;
