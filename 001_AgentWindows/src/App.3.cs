@@ -42,12 +42,22 @@ public partial class App
             open.ShowDay(day);
     }
 
-    private void OpenPeriod(DateOnly day) =>
+    private void OpenPeriod(DateOnly day)
+    {
+        var open = Find<PeriodWindow>();
         Open(() => new PeriodWindow(Store, () => _projects, () => _settings, Flush, day, AfterApprove, OpenDay));
+        if (open is not null && open.ShownDay != day)
+            open.ShowDay(day);
+    }
 
-    private void OpenMeasurements() =>
-        Open(() => new MeasurementsWindow(Store, () => _projects, () => _settings, Flush, Live, TogglePause,
-            starts => _sampler!.Delete(starts)));
+    private void OpenMeasurements() => Open(() =>
+    {
+        var window = new MeasurementsWindow(Store, () => _projects, () => _settings, Flush, Live, TogglePause,
+            starts => _sampler!.Delete(starts));
+        // Assigned or deleted segments change the open day's rows.
+        window.Changed += () => Find<DayWindow>()?.Reload();
+        return window;
+    });
 
     private LiveState Live() => new()
     {

@@ -82,6 +82,11 @@ public partial class App
             _log.Error("Synchroniseren mislukt", ex);
             return;
         }
+        // The sync may have locked the shown day or brought new budgets.
+        var day = Find<DayWindow>();
+        day?.RefreshLock();
+        day?.RefreshBudgets();
+        Find<PeriodWindow>()?.Refresh();
         if (ReferenceEquals(after, before))
             return;
         // The company sent its settings: from now on it manages them.
@@ -109,7 +114,9 @@ public partial class App
             new OutlookCalendar(),
             .. _cloud.Kinds.Where(_links.Has).Select(kind => new CloudCalendar(kind, _links, _auth, _http, _log)),
         ]);
-        await Task.Run(() => CalendarRefresh.Run(source, Store, Today));
+        // A read that got through replaced the stored meetings, which the open day offers.
+        if (await Task.Run(() => CalendarRefresh.Run(source, Store, Today)) is not null)
+            Find<DayWindow>()?.Reload();
     }
 
     /// <summary>While mail is on: new mail from Outlook or the IMAP mailbox becomes extra-work suggestions.</summary>

@@ -152,6 +152,7 @@ public partial class App
         _settings = settings;
         settings.Save(SettingsPath);
         RefreshProjects();
+        Find<DayWindow>()?.Reload();
     }
 
     private void SavePrefs(AppPrefs prefs)

@@ -67,6 +67,9 @@ public partial class MeasurementsWindow : Window
         _timer.Start();
     }
 
+    /// Raised after segments were assigned or deleted.
+    internal event Action? Changed;
+
     /// What the list currently holds, for the tests to read.
     internal IReadOnlyList<SegmentRow> CurrentSegments =>
         (IReadOnlyList<SegmentRow>?)SegmentsGrid.ItemsSource ?? [];
@@ -96,6 +99,7 @@ public partial class MeasurementsWindow : Window
     {
         _store.SetProject(SelectedKeys(), projectNumber);
         ShowLists();
+        Changed?.Invoke();
     }
 
     /// Deletes the selected segments and refreshes what is left.
@@ -104,6 +108,7 @@ public partial class MeasurementsWindow : Window
         _delete(SelectedKeys());
         ShowLists();
         ShowStatus();
+        Changed?.Invoke();
     }
 
     /// <summary>

@@ -59,6 +59,13 @@ public partial class PeriodWindow : Window
 
     internal void Refresh() => Load(keepSelection: true);
 
+    /// <summary>Show the period of another day: the tray asked for that one.</summary>
+    internal void ShowDay(DateOnly day)
+    {
+        _anchor = day;
+        Load();
+    }
+
     private void Load(bool keepSelection = false)
     {
         _beforeLoad();
