@@ -119,7 +119,8 @@ internal sealed class OutlookCalendar : ICalendarSource
                     DocumentProbe.Release(item);
                 }
 
-                item = view.GetNext();
+                // At the cap no further item is fetched, so none is left unreleased.
+                item = i + 1 < MaxItems ? view.GetNext() : null;
             }
             return events;
         }

@@ -15,7 +15,7 @@ public partial class PortalWindow
 {
     /// <summary>
     /// This is relative with no leading slash, so it resolves under the service URI's path. The
-    /// completion handler trims the leading slash before comparing against it.
+    /// completion handler compares against it resolved the same way.
     /// </summary>
     private const string SignInPath = "api/agent/portal";
 
@@ -160,7 +160,7 @@ public partial class PortalWindow
     {
         Navigations++;
         var path = Uri.TryCreate(Browser.CoreWebView2.Source, UriKind.Absolute, out var source) ? source.AbsolutePath : null;
-        var signingIn = path?.TrimStart('/').Equals(SignInPath, StringComparison.OrdinalIgnoreCase) ?? false;
+        var signingIn = _service is not null && string.Equals(path, new Uri(_service, SignInPath).AbsolutePath, StringComparison.OrdinalIgnoreCase);
         // These codes are only read on the sign-in path, so a 403 or 404 from an ordinary portal
         // page still shows the page.
         if (signingIn && (int)args.HttpStatusCode == 403)
