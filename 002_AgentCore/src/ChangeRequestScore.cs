@@ -184,7 +184,8 @@ public static partial class ChangeRequestScore
     [GeneratedRegex(@"(?<=[.!?])\s+|\n+")]
     private static partial Regex SentenceEnd();
 
-    // Matches revision marks (Revision A002.dwg, Rev.1, v3) but spares number codes (201.dwg, A1.dwg).
-    [GeneratedRegex(@"(?i)(rev(isie|ision)?[\s._-]*[a-z0-9]|(^|[\s._-])v[2-9]\d*($|[\s._-])|[\s_-][B-Z]$|[\s_-][B-Z][\s_-])")]
+    // Matches revision marks (Revision A002.dwg, Rev.1, v3, v12) but spares number codes (201.dwg, A1.dwg)
+    // and words that hold "rev" (preview, review).
+    [GeneratedRegex(@"(?i)(rev(isie|ision|[\s._-]+[a-z0-9]|[a-z0-9](?![a-z]))|(^|[\s._-])v(1\d|[2-9])\d*($|[\s._-])|[\s_-][B-Z]$|[\s_-][B-Z][\s_-])")]
     private static partial Regex Revision();
 }

@@ -70,8 +70,8 @@ public sealed class CloudCalendar(
         // Both bounds are sent as UTC with a trailing Z, so the offsets of from and to never reach
         // the query, for example 10:00+02:00 becomes 08:00:00Z.
         var url = $"{GraphUrl}/me/calendarView?startDateTime="
-            + Uri.EscapeDataString(from.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"))
-            + "&endDateTime=" + Uri.EscapeDataString(to.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"))
+            + Uri.EscapeDataString(from.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))
+            + "&endDateTime=" + Uri.EscapeDataString(to.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))
             + "&$select=id,subject,start,end,isAllDay,showAs,sensitivity,isCancelled,location,responseStatus"
             + "&$top=100";
         var result = new List<CalendarEvent>();
@@ -129,8 +129,8 @@ public sealed class CloudCalendar(
         string access, DateTimeOffset from, DateTimeOffset to, CancellationToken ct)
     {
         var url = $"{GoogleUrl}/calendars/primary/events?singleEvents=true&orderBy=startTime&maxResults=250"
-            + "&timeMin=" + Uri.EscapeDataString(from.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"))
-            + "&timeMax=" + Uri.EscapeDataString(to.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            + "&timeMin=" + Uri.EscapeDataString(from.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))
+            + "&timeMax=" + Uri.EscapeDataString(to.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
         var result = new List<CalendarEvent>();
         string? page = null;
         // The loop ends at the first response without nextPageToken, or after MaxPages requests.

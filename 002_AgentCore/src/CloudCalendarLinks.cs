@@ -62,16 +62,23 @@ public sealed class CloudCalendarLinks
 
     public void Save(CloudCalendarKind kind, string refreshToken)
     {
-        var links = new List<CloudCalendarLink>();
-        // At most one link per kind is kept; saving replaces the earlier link of the same kind.
-        links.AddRange(All().Where(l => l.Kind != kind));
-        // Only the protected, base64 form reaches disk, never the plain refresh token.
-        links.Add(new CloudCalendarLink(kind,
-            Convert.ToBase64String(_protector.Protect(System.Text.Encoding.UTF8.GetBytes(refreshToken)))));
-        Write(links);
+        // Read and write share one lock, so a Save or Remove running at the same time keeps its link.
+        lock (_gate)
+        {
+            var links = new List<CloudCalendarLink>();
+            // At most one link per kind is kept; saving replaces the earlier link of the same kind.
+            links.AddRange(All().Where(l => l.Kind != kind));
+            // Only the protected, base64 form reaches disk, never the plain refresh token.
+            links.Add(new CloudCalendarLink(kind,
+                Convert.ToBase64String(_protector.Protect(System.Text.Encoding.UTF8.GetBytes(refreshToken)))));
+            Write(links);
+        }
     }
 
-    public void Remove(CloudCalendarKind kind) => Write(All().Where(l => l.Kind != kind).ToList());
+    public void Remove(CloudCalendarKind kind)
+    {
+        lock (_gate) Write(All().Where(l => l.Kind != kind).ToList());
+    }
 
     private void Write(List<CloudCalendarLink> links)
     {

@@ -115,6 +115,8 @@ public sealed class Connection
         await _busy.WaitAsync();
         try
         {
+            // Read again after the wait, so a sync that waited builds on what the one before it saved.
+            enrollment = _enrollment ?? enrollment;
             using var http = NewHttp(enrollment.ServerUrl);
             var result = await new SyncEngine(ServiceClient.ForDevice(http, Token()), _store)
                 .RunAsync(enrollment, settings, DateTimeOffset.Now);
@@ -138,8 +140,8 @@ public sealed class Connection
                 _log.Info($"Centrale dossierlijst bijgewerkt: {_store.CachedProjects("centraal").Count} dossiers");
                 ProjectsChanged?.Invoke();
             }
-            // This compares against the snapshot taken before the sync, so the licence change is
-            // logged once, on the sync where it happens.
+            // This compares against the snapshot taken before the exchange, so the licence change
+            // is logged once, on the sync where it happens.
             if (result.Enrollment.Licensed != enrollment.Licensed)
                 _log.Info(result.Enrollment.Licensed ? "Licentie weer geldig" : "Licentie niet geldig: meten gestopt");
 

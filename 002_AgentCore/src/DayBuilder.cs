@@ -241,7 +241,7 @@ public static class DayBuilder
                 yield return new AssignedSegment(segment, development.Project, sonnet, false, false)
                 {
                     Development = development,
-                    TestedWith = ClaudeProject(segment.Document, matcher)?.Project.Number
+                    TestedWith = ClaudeProject(segment.Document, matcher, development.Project?.Number)?.Project.Number
                         ?? ClaudeTranscript.ProjectHints(segment.Document).Select(h => DevelopmentMatcher.TestProjectIn(development.Rule, h)).FirstOrDefault(t => t is not null),
                 };
                 continue;
@@ -253,12 +253,12 @@ public static class DayBuilder
     }
 
     /// The transcript's project: the first hint whose match is named in it, else the first hint the matcher
-    /// finds at all.
-    static (Project Project, string Hint)? ClaudeProject(string? hints, ProjectMatcher matcher)
+    /// finds at all; a project numbered <paramref name="except"/> never counts.
+    static (Project Project, string Hint)? ClaudeProject(string? hints, ProjectMatcher matcher, string? except = null)
     {
         (Project, string)? longest = null;
         foreach (var hint in ClaudeTranscript.ProjectHints(hints))
-            if (matcher.Match(hint) is { } project)
+            if (matcher.Match(hint) is { } project && project.Number != except)
             {
                 // A hint naming the matched project's own name wins at once; an empty name never
                 // counts, since every text contains it.
@@ -278,7 +278,7 @@ public static class DayBuilder
             if (development?.Project is { } project)
                 return new(segment, project, null, true, false) { Development = development,
                     TestedWith = segment.App is "claude (zelfstandig)"
-                        ? ClaudeProject(segment.Document, matcher) is (var link, _) ? link.Number : null
+                        ? ClaudeProject(segment.Document, matcher, project.Number) is (var link, _) ? link.Number : null
                         : TestedWith(development, matcher, segment.Title, segment.Document) };
             return new(segment, matcher.Find(chosen), null, true, false);
         }

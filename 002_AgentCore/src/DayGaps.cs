@@ -37,11 +37,15 @@ public static class DayGaps
         {
             if (!IsOpen(items[i])) continue;
             var first = i;
+            var end = items[i].Segment.End;
             // A run continues only while the next open segment starts less than Join after the
-            // current one ends; a manual or assigned segment always ends it.
+            // run so far ends; a manual or assigned segment always ends it.
             while (i + 1 < items.Count && IsOpen(items[i + 1]) &&
-                items[i + 1].Segment.Start - items[i].Segment.End < Join)
+                items[i + 1].Segment.Start - end < Join)
+            {
                 i++;
+                if (items[i].Segment.End > end) end = items[i].Segment.End;
+            }
             var group = items.GetRange(first, i - first + 1);
             // Caption comes from the longest segment; on a tie MaxBy keeps the first, which is the
             // earliest.

@@ -43,10 +43,9 @@ public static class DevelopmentActions
         // A set lets the filter below look up each segment start quickly; duplicate starts
         // collapse into one.
         var wanted = starts.ToHashSet();
-        // The day runs from local midnight to the next midnight, using the machine's current
-        // offset.
+        // The day runs from local midnight to the next midnight, each with its own offset.
         var start = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue));
-        var end = start.AddDays(1);
+        var end = new DateTimeOffset(day.AddDays(1).ToDateTime(TimeOnly.MinValue));
         var events = store.Between(start, end);
         // Claude segments for the day are added after the tracked ones and filtered on the same
         // starts.

@@ -39,16 +39,25 @@ public sealed class LocalStore : IDisposable
             Pooling = false,
         };
         _db = new SqliteConnection(builder.ToString());
-        _db.Open();
-        // WAL lets readers keep reading while a writer holds the file.
-        Execute("PRAGMA journal_mode = WAL");
-        // Migrate must run before the Ensure steps. It throws on a newer schema before anything
-        // else is created.
-        Migrate();
-        // These tables sit outside user_version and are created with IF NOT EXISTS on every open.
-        // Changing one of them needs its own ALTER, because an existing table is kept as it is.
-        EnsureMailTables();
-        EnsureCalendarTables();
+        try
+        {
+            _db.Open();
+            // WAL lets readers keep reading while a writer holds the file.
+            Execute("PRAGMA journal_mode = WAL");
+            // Migrate must run before the Ensure steps. It throws on a newer schema before anything
+            // else is created.
+            Migrate();
+            // These tables sit outside user_version and are created with IF NOT EXISTS on every open.
+            // Changing one of them needs its own ALTER, because an existing table is kept as it is.
+            EnsureMailTables();
+            EnsureCalendarTables();
+        }
+        catch
+        {
+            // A store that fails to open lets go of its file at once.
+            _db.Dispose();
+            throw;
+        }
     }
 
     // Outlook's view of the day — from another machine: who holds a meeting then is not free, even

@@ -54,12 +54,13 @@ public static class WbsoBackfill
             // The day is taken as local midnight up to the next midnight, so measurements are cut
             // at the day boundary.
             var localDay = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue));
+            var nextDay = new DateTimeOffset(day.AddDays(1).ToDateTime(TimeOnly.MinValue));
 
             // De dagopties met alleen de dossiers die deze dag dekken.
             var options = settings.DayOptions(matcher, day, store) with { Wbso = overWbso };
 
             var built = DayBuilder.Build(
-                DayBuilder.Within(store.Between(localDay, localDay.AddDays(1)), localDay, localDay.AddDays(1)),
+                DayBuilder.Within(store.Between(localDay, nextDay), localDay, nextDay),
                 matcher, options)
                 .Where(d => d.Project is not null && d.Wbso is not null && d.Minutes > 0)
                 .ToList();
@@ -174,9 +175,10 @@ public static class WbsoBackfill
                 continue;
             }
             var localDay = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue));
+            var nextDay = new DateTimeOffset(day.AddDays(1).ToDateTime(TimeOnly.MinValue));
             var options = settings.DayOptions(matcher, day, store) with { Wbso = overWbso };
             foreach (var assigned in DayBuilder.Assign(
-                DayBuilder.Within(store.Between(localDay, localDay.AddDays(1)), localDay, localDay.AddDays(1)), matcher, options))
+                DayBuilder.Within(store.Between(localDay, nextDay), localDay, nextDay), matcher, options))
             {
                 // Segments outside every dossier of the day do not count toward the totals.
                 if (!overWbso.Any(p => p.Includes(assigned.Development?.Rule)))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Agent.Core;
 
@@ -19,6 +20,9 @@ public static class WbsoClassifier
 
     // Bestanden die code zijn — daar is ontwikkelen in.
     private static readonly string[] CodeExtensions = [".rb", ".js", ".mjs", ".ts", ".tsx", ".cs", ".py", ".html", ".css", ".cshtml", ".xaml", ".axaml", ".json", ".ps1", ".sql", ".java", ".kt", ".swift", ".cpp", ".h", ".c", ".go", ".rs", ".vue"];
+
+    // Een extensie telt alleen waar ze de naam afsluit, zodat ".c" niet in "example.com" valt.
+    private static readonly Regex CodeFile = new($@"\.({string.Join('|', CodeExtensions.Select(e => e[1..]))})\b", RegexOptions.IgnoreCase);
 
     // Programma's die een code- of dev-context hebben.
     private static readonly HashSet<string> CodeApps = new(StringComparer.OrdinalIgnoreCase)
@@ -48,7 +52,7 @@ public static class WbsoClassifier
         if (OtherApps.Contains(segment.App) || Has(segment, OtherWords)) return WbsoKind.Other;
         // Code apps and code file names are checked only after the Other checks, so a demo video
         // recorded in a code editor still counts as Other.
-        if (CodeApps.Contains(segment.App) || Has(segment, CodeExtensions)) return WbsoKind.Research;
+        if (CodeApps.Contains(segment.App) || CodeFile.IsMatch(segment.Title ?? "") || CodeFile.IsMatch(segment.Document ?? "")) return WbsoKind.Research;
         // Overlap with a Claude segment, widened by NearClaude on both sides: a segment
         // 10:00–10:05 counts when Claude ran 10:15–10:30, but not when Claude started at 10:21.
         if (claude.Any(c => segment.Start < c.End + NearClaude && segment.End > c.Start - NearClaude)) return WbsoKind.Research;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using Xunit;
 
@@ -40,6 +41,21 @@ public class CalendarTests
         Assert.Equal((Nine, Nine.AddHours(1)), (events[0].Start, events[0].End));
         // A Google all-day event covers the local day: its end date is exclusive.
         Assert.Equal((Nine.AddHours(-9), Nine.AddHours(15)), (events[2].Start, events[2].End));
+    }
+
+    [Fact]
+    public void AsksForTheRangeInUtcWhateverTheCulture()
+    {
+        using var temp = new TestStore();
+        var asked = new List<string>();
+        var (calendar, _) = Cloud(temp, CloudCalendarKind.Google, url => { asked.Add(url); return """{"items":[]}"""; });
+        var culture = CultureInfo.CurrentCulture;
+        // A Buddhist-era year and another time separator must not reach the query.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH") { DateTimeFormat = { TimeSeparator = "." } };
+        try { Assert.NotNull(calendar.Read(Nine, Nine.AddHours(1))); }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        Assert.Contains("timeMin=" + Uri.EscapeDataString($"{Nine.UtcDateTime:yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'}"), Assert.Single(asked));
     }
 
     [Fact]

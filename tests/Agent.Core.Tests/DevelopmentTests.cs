@@ -49,6 +49,17 @@ public class DevelopmentTests
         Assert.Same(settings, offer.Apply(settings));
     }
 
+    [Fact]
+    public void ClaudeWorkInTheRulesFolderIsNotTestedWithItsOwnProject()
+    {
+        var claude = S(Day, 9, 30, ClaudeTranscript.App, "Fix", @"P2001 Agent|map:C:\src\agent");
+
+        var draft = Assert.Single(DayBuilder.Build([], Matcher, Settings.DayOptions(Matcher, Day) with { Claude = [claude] }));
+
+        Assert.Equal(("P2001", "Agent"), (draft.Project.Number, draft.Development?.Name));
+        Assert.Empty(draft.TestedWith);
+    }
+
     [Theory]
     [InlineData("code", "x", @"C:\src\agent\x.cs", "Agent")]
     [InlineData("bash", "x", "cd /c/src/agent/lib && make", "Agent")]

@@ -50,6 +50,8 @@ public class WbsoTests
     [InlineData("code", "opname demo.mp4", -1, WbsoKind.Other)]
     [InlineData("rider64", "Notities", -1, WbsoKind.Research)]
     [InlineData("chrome", "Main.cs - GitHub", -1, WbsoKind.Research)]
+    // A domain is no code file: ".c" does not end "bol.com".
+    [InlineData("chrome", "Bestelling - www.bol.com", -1, WbsoKind.Doubt)]
     // Work within a quarter of an hour of Claude's counts as research.
     [InlineData("chrome", "Notities", 15, WbsoKind.Research)]
     [InlineData("chrome", "Notities", 21, WbsoKind.Doubt)]

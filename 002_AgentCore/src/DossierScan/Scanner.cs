@@ -49,10 +49,11 @@ public sealed class RealFileSystem : IScanFileSystem
         });
     }
 
-    // Kenmerken van een wolk-element. De laatste twee vlaggen heeft FileAttributes niet
+    // Kenmerken van een wolk-element. De laatste drie vlaggen heeft FileAttributes niet
     // bij naam.
     private static bool IsCloudPlaceholder(FileAttributes attributes)
         => attributes.HasFlag(FileAttributes.Offline)
         || (attributes & (FileAttributes)0x00400000) != 0   // RECALL_ON_DATA_ACCESS
-        || (attributes & (FileAttributes)0x00040000) != 0;  // PINNED
+        || (attributes & (FileAttributes)0x00040000) != 0   // RECALL_ON_OPEN
+        || (attributes & (FileAttributes)0x00080000) != 0;  // PINNED
 }
