@@ -54,7 +54,7 @@ public static class DayGaps
             // can outlast a later one.
             found.Add(new DayGap(
                 group[0].Segment.Start,
-                group.Max(a => a.Segment.End),
+                end,
                 (int)Math.Round(group.Sum(a => a.Segment.Duration.TotalMinutes), MidpointRounding.AwayFromZero),
                 longest.App,
                 longest.Title ?? longest.Document ?? "",
