@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Media;
 using Agent.Core;
 
 namespace Agent.Windows;
@@ -7,8 +6,6 @@ namespace Agent.Windows;
 /// <summary>Enrols this device with a company: a server address and the code from the portal.</summary>
 public partial class EnrollWindow
 {
-    private static readonly System.Windows.Media.Brush ErrorBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB5, 0x50, 0x2B));
-
     private readonly Func<string, string, Task> _enroll;
 
     /// <param name="enroll">Enrols with (server, code); throws what <see cref="EnrollOutcome.From"/> reads.</param>
@@ -61,7 +58,7 @@ public partial class EnrollWindow
     private void Show(string text, bool error)
     {
         StatusText.Text = text;
-        StatusText.Foreground = error ? ErrorBrush : Foreground;
+        StatusText.Foreground = error ? (System.Windows.Media.Brush)FindResource("DangerBrush") : Foreground;
         StatusText.Visibility = Visibility.Visible;
     }
 }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows;
-using System.Windows.Media;
 using Agent.Core;
 
 namespace Agent.Windows;
@@ -11,8 +10,6 @@ namespace Agent.Windows;
 /// </summary>
 public partial class MailSourceWindow
 {
-    private static readonly System.Windows.Media.Brush ErrorBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB5, 0x50, 0x2B));
-
     private readonly LocalStore _store;
 
     /// <summary>The account whose last test passed; saving another one tests it first.</summary>
@@ -122,7 +119,7 @@ public partial class MailSourceWindow
     private void Show(string text, bool error)
     {
         StatusText.Text = text;
-        StatusText.Foreground = error ? ErrorBrush : Foreground;
+        StatusText.Foreground = error ? (System.Windows.Media.Brush)FindResource("DangerBrush") : Foreground;
         StatusText.Visibility = Visibility.Visible;
     }
 }
