@@ -133,7 +133,7 @@ public partial class DayWindow
         // otherwise none are passed.
         var approved = _store.PendingDays().All(p => p.Day != _day)
             ? _store.Approved(_day, _day)
-            : (IReadOnlyList<ApprovedEntry>)Array.Empty<ApprovedEntry>();
+            : Array.Empty<ApprovedEntry>();
         // Rows marked extra stay out of the budget figures; only rows with a project count.
         var progress = BudgetProgress.For(budgets, _store.UnsentEntries(_day), approved,
             _rows.Where(r => r.HasProject && !r.Extra)

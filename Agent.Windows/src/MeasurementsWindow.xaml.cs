@@ -204,34 +204,34 @@ public partial class MeasurementsWindow : Window
                 blocks[^1].End.ToString("HH:mm", CultureInfo.CurrentCulture));
         // For claude segments, a null from Within falls back to the whole segment. The same
         // fallback is used for every duration and time in this method.
-        var claudeTicks = DayBuilder.Union(_claude.Select(a => a.Segment.Within(from, to) ?? a.Segment)).TotalSeconds;
-        SpanText.Text = span + (claudeTicks > 0 ? (blocks.Count == 0 ? "" : "  ·  ") + Strings.MeasureClaudeBeside(Hours(claudeTicks)) : "");
+        var claudeSeconds = DayBuilder.Union(_claude.Select(a => a.Segment.Within(from, to) ?? a.Segment)).TotalSeconds;
+        SpanText.Text = span + (claudeSeconds > 0 ? (blocks.Count == 0 ? "" : "  ·  ") + Strings.MeasureClaudeBeside(Hours(claudeSeconds)) : "");
         var claudeShares = DayBuilder.Shared(_claude.Select(
             a => (Label(a.Project), a.Segment.Within(from, to) ?? a.Segment)));
-        var rows = _assigned.GroupBy(a => (Label(a.Project), a.Segment.App)).Select(g => (
-                        g.Key.Item1, g.Key.Item2, palette.For(g.First().Project),
-                        DayBuilder.Union(g.Select(a => a.Segment.Within(from, to) ?? a.Segment)).TotalSeconds))
+        var rows = _assigned.GroupBy(a => (Project: Label(a.Project), a.Segment.App)).Select(g => (
+                        g.Key.Project, g.Key.App, Color: palette.For(g.First().Project),
+                        Seconds: DayBuilder.Union(g.Select(a => a.Segment.Within(from, to) ?? a.Segment)).TotalSeconds))
                      .Concat(_claude.GroupBy(a => Label(a.Project)).Select(g => (
-                        g.Key, g.First().Segment.App, palette.For(g.First().Project),
-                        claudeShares[g.Key].TotalSeconds)))
-                     .OrderByDescending(t => t.Item4)
+                        Project: g.Key, g.First().Segment.App, Color: palette.For(g.First().Project),
+                        Seconds: claudeShares[g.Key].TotalSeconds)))
+                     .OrderByDescending(t => t.Seconds)
                      .ToList();
         // The day's total sums only _assigned segments. Claude rows appear in the totals list but
         // add nothing to this figure.
-        var ticks = _assigned.Sum(a => (a.Segment.Within(from, to) ?? a.Segment).Duration.TotalSeconds);
+        var seconds = _assigned.Sum(a => (a.Segment.Within(from, to) ?? a.Segment).Duration.TotalSeconds);
         // The rows are sorted in descending order, so rows[0] is the largest. The value 1 only
         // covers an empty list.
-        var largest = rows.Count == 0 ? 1 : rows[0].Item4;
+        var largest = rows.Count == 0 ? 1 : rows[0].Seconds;
         var totals = rows.Select(t => new TotalRow(
-            t.Item3, t.Item1, t.Item2,
-            Math.Max(Math.Round(FullBar * t.Item4 / largest), 2),
-            Hours(t.Item4))).ToList();
+            t.Color, t.Project, t.App,
+            Math.Max(Math.Round(FullBar * t.Seconds / largest), 2),
+            Hours(t.Seconds))).ToList();
         // The total goes last, in no project's colour.
         if (totals.Count > 0)
         {
             // The total row is added only when at least one project row exists. An empty day shows
             // no totals.
-            totals.Add(new TotalRow(DayPalette.None, Strings.Total, "", 0, Hours(ticks)));
+            totals.Add(new TotalRow(DayPalette.None, Strings.Total, "", 0, Hours(seconds)));
         }
         // The rows are listed newest first. The bare project label is kept beside each row,
         // because the filter matches on it and the shown text may carry a manual, internal,
@@ -261,14 +261,14 @@ public partial class MeasurementsWindow : Window
         }
         ShowFilterChoices();
         ShowSegments();
-        TotalTile.Text = Hours(ticks);
+        TotalTile.Text = Hours(seconds);
         // Independent claude sessions never count towards the day's top project.
-        var top = rows.Where(t => t.Item2 != "claude (zelfstandig)").GroupBy(t => t.Item1)
-            .Select(g => (Name: g.Key, Ticks: g.Sum(t => t.Item4)))
-            .OrderByDescending(g => g.Ticks).FirstOrDefault();
+        var top = rows.Where(t => t.App != ClaudeTranscript.App).GroupBy(t => t.Project)
+            .Select(g => (Name: g.Key, Seconds: g.Sum(t => t.Seconds)))
+            .OrderByDescending(g => g.Seconds).FirstOrDefault();
         // When there are no rows, top is the default tuple and its Name is null, so the tile shows
         // a dash.
-        TopTile.Text = top.Name is null ? "—" : top.Name + "  (" + Hours(top.Ticks) + ")";
+        TopTile.Text = top.Name is null ? "—" : top.Name + "  (" + Hours(top.Seconds) + ")";
         // This counts only _assigned segments. Claude segments are listed but not counted here.
         SegmentsTile.Text = _assigned.Count.ToString();
     }

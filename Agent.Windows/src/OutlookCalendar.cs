@@ -152,9 +152,8 @@ internal sealed class OutlookCalendar : ICalendarSource
             return null;
         }
 
-        var startUtc = (DateTime)item.Start;
-        var startLocal = new DateTimeOffset(startUtc);
-        DateTimeOffset endLocal = new DateTimeOffset((DateTime)item.End);
+        var startLocal = new DateTimeOffset((DateTime)item.Start);
+        var endLocal = new DateTimeOffset((DateTime)item.End);
 
         // GlobalAppointmentID als id; zonder die waarde de EntryID.
         var persistedId = item.GlobalAppointmentID as string;

@@ -163,17 +163,17 @@ public partial class PortalWindow
         var signingIn = _service is not null && string.Equals(path, new Uri(_service, SignInPath).AbsolutePath, StringComparison.OrdinalIgnoreCase);
         // These codes are only read on the sign-in path, so a 403 or 404 from an ordinary portal
         // page still shows the page.
-        if (signingIn && (int)args.HttpStatusCode == 403)
+        if (signingIn && args.HttpStatusCode == 403)
         {
             ShowStatus(Core.Strings.PortalNotAdmin, retry: false);
             return;
         }
-        if (signingIn && (int)args.HttpStatusCode == 401)
+        if (signingIn && args.HttpStatusCode == 401)
         {
             ShowStatus(Core.Strings.PortalRevoked, retry: false);
             return;
         }
-        if (signingIn && (int)args.HttpStatusCode == 404)
+        if (signingIn && args.HttpStatusCode == 404)
         {
             ShowStatus(Core.Strings.PortalUnknown, retry: false);
             return;
