@@ -27,7 +27,7 @@ internal sealed class DocumentProbe
     private static readonly TimeSpan RetryAfterFailure = TimeSpan.FromSeconds(30);
     private readonly Dictionary<string, DateTimeOffset> _failedAt = new();
 
-    private (string Letters, string File, string Hallmark) _cached;
+    private (string Title, string Document, string Window) _cached;
 
     public DocumentProbe(Func<AgentSettings> settings, Func<string, string?>? web = null)
     {
@@ -61,16 +61,16 @@ internal sealed class DocumentProbe
         // The same window with the same title shows the same document, so COM is asked only when
         // one of them changes. Outlook keeps its title while another mail is selected, so it is
         // asked every time.
-        var hallmark = $"{app} {window}";
-        if (app != "outlook" && _cached.Hallmark == hallmark && _cached.Letters == (title ?? ""))
-            return _cached.File.Length == 0 ? null : _cached.File;
+        var windowKey = $"{app} {window}";
+        if (app != "outlook" && _cached.Window == windowKey && _cached.Title == (title ?? ""))
+            return _cached.Document.Length == 0 ? null : _cached.Document;
         if (_failedAt.TryGetValue(app, out var failed) && now - failed < RetryAfterFailure)
             return null;
 
         try
         {
             var document = read();
-            _cached = (title ?? "", document ?? "", hallmark);
+            _cached = (title ?? "", document ?? "", windowKey);
             return document;
         }
         catch (Exception)
