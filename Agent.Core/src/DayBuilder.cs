@@ -1,6 +1,6 @@
 namespace Agent.Core;
 
-/// Turns a day's segments into time-booking drafts (#68).
+/// Turns a day's segments into time-booking drafts.
 public static class DayBuilder
 {
     const int MaxReasons = 3;
@@ -97,7 +97,7 @@ public static class DayBuilder
         public HashSet<DateTimeOffset> Starts { get; } = [];
         /// The time clocked here before any scaling, to share the WBSO time out by.
         public double RawSeconds { get; set; }
-        /// WBSO time of this group (#125), split by what made it count.
+        /// WBSO time of this group, split by what made it count.
         public double Research { get; private set; }
         public double Doubt { get; private set; }
         /// The WBSO agreement the group's work fell under: the first one met; work under another counts for none.
@@ -237,8 +237,8 @@ public static class DayBuilder
             }
             if (options.Development.MatchClaude(segment.Document) is { } pair)
             {
-                var (development, sonnet) = pair;
-                yield return new AssignedSegment(segment, development.Project, sonnet, false, false)
+                var (development, path) = pair;
+                yield return new AssignedSegment(segment, development.Project, path, false, false)
                 {
                     Development = development,
                     TestedWith = ClaudeProject(segment.Document, matcher, development.Project?.Number)?.Project.Number
@@ -248,7 +248,7 @@ public static class DayBuilder
             }
             yield return ClaudeProject(segment.Document, matcher) is { } transcript
                 ? new AssignedSegment(segment, transcript.Project, transcript.Hint, false, false)
-                : options.Internal is { } co ? new AssignedSegment(segment, co, null, false, true) : new AssignedSegment(segment, null, null, false, false);
+                : options.Internal is { } internalProject ? new AssignedSegment(segment, internalProject, null, false, true) : new AssignedSegment(segment, null, null, false, false);
         }
     }
 
@@ -256,7 +256,7 @@ public static class DayBuilder
     /// finds at all; a project numbered <paramref name="except"/> never counts.
     static (Project Project, string Hint)? ClaudeProject(string? hints, ProjectMatcher matcher, string? except = null)
     {
-        (Project, string)? longest = null;
+        (Project, string)? first = null;
         foreach (var hint in ClaudeTranscript.ProjectHints(hints))
             if (matcher.Match(hint) is { } project && project.Number != except)
             {
@@ -264,9 +264,9 @@ public static class DayBuilder
                 // counts, since every text contains it.
                 if (project.Name.Length > 0 && hint.Contains(project.Name, StringComparison.OrdinalIgnoreCase))
                     return (project, hint);
-                longest ??= (project, hint);
+                first ??= (project, hint);
             }
-        return longest;
+        return first;
     }
 
     static AssignedSegment Chosen(Segment segment, string chosen, ProjectMatcher matcher, DayOptions options)
@@ -277,7 +277,7 @@ public static class DayBuilder
             var development = options.Development.ForProject(chosen);
             if (development?.Project is { } project)
                 return new(segment, project, null, true, false) { Development = development,
-                    TestedWith = segment.App is "claude (zelfstandig)"
+                    TestedWith = segment.App is ClaudeTranscript.App
                         ? ClaudeProject(segment.Document, matcher, project.Number) is (var link, _) ? link.Number : null
                         : TestedWith(development, matcher, segment.Title, segment.Document) };
             return new(segment, matcher.Find(chosen), null, true, false);
@@ -285,7 +285,7 @@ public static class DayBuilder
         return new(segment, null, null, true, false);
     }
 
-    /// The project a development's work was tested with (#121): another project named in the texts, in order,
+    /// The project a development's work was tested with: another project named in the texts, in order,
     /// else the test project the development's rule finds in them.
     static string? TestedWith(Development development, ProjectMatcher matcher, params string?[] texts)
     {
@@ -312,7 +312,7 @@ public static class DayBuilder
     }
 
     /// Splits the span the pieces cover into atoms — intervals with no piece start or end inside — and shares
-    /// each atom's time equally among the keys present in it, so concurrent work doesn't count double (#139).
+    /// each atom's time equally among the keys present in it, so concurrent work doesn't count double.
     public static Dictionary<TKey, TimeSpan> Shared<TKey>(IEnumerable<(TKey Key, Segment Piece)> pieces) where TKey : notnull
     {
         // Zero-length and reversed pieces are dropped so that no key gains a start without an end.
@@ -343,12 +343,12 @@ public static class DayBuilder
     }
 
     /// The segments clipped to the given span: those outside it are left out and those crossing its edges
-    /// clipped to it (#93).
+    /// clipped to it.
     public static IReadOnlyList<Segment> Within(IEnumerable<Segment> segments, DateTimeOffset from, DateTimeOffset to) => [.. segments.Select(s => s.Within(from, to)).OfType<Segment>()];
 
     /// Shares a day of <paramref name="unitMinutes"/>-minute units out among the groups by the rule of
     /// Hamilton: every group gets its whole units, then the leftover go to those closest to one more — the
-    /// day comes out at its rounded length (#94, #110). One draft per group with any units.
+    /// day comes out at its rounded length. One draft per group with any units.
     static IEnumerable<DraftEntry> Round(IReadOnlyCollection<Group> groups, int unitMinutes, DevelopmentMatcher development)
     {
         var unit = unitMinutes * 60d;
@@ -377,8 +377,8 @@ public static class DayBuilder
                 Development = g.Development?.Rule,
                 TestedWith = [.. g.Tested],
                 Wbso = g.Wbso?.Number,
-                WbsoMinutes = g.Share(g.Research, minutes, 5),
-                WbsoDoubtMinutes = Math.Min(g.Share(g.Doubt, minutes, 5), minutes - g.Share(g.Research, minutes, 5)),
+                WbsoMinutes = g.Share(g.Research, minutes, WbsoBackfill.Unit),
+                WbsoDoubtMinutes = Math.Min(g.Share(g.Doubt, minutes, WbsoBackfill.Unit), minutes - g.Share(g.Research, minutes, WbsoBackfill.Unit)),
             };
             // Flagged only for a test project reached without a development or hand choice whose
             // name appears in none of the top sources.
@@ -401,7 +401,7 @@ public static class DayBuilder
     }
 
     /// Scales the matched work by the day's factor, agenda time left as it is, then all of it down to the
-    /// day cap if the day overran it (#94).
+    /// day cap if the day overran it.
     static void Scale(Dictionary<(string Number, string Activity), Group> groups, DayOptions options)
     {
         // Groups without a project are neither scaled nor counted against the cap.
@@ -415,7 +415,7 @@ public static class DayBuilder
     }
 
     /// Adds the day's Claude work to the groups, each project's time being its share of the time the Claude
-    /// segments cover, so work done at once isn't counted twice (#139).
+    /// segments cover, so work done at once isn't counted twice.
     static void AddClaude(Dictionary<(string Number, string Activity), Group> groups, ProjectMatcher matcher, DayOptions options)
     {
         var claude = AssignClaude(options.Claude, matcher, options).ToList();
@@ -425,9 +425,9 @@ public static class DayBuilder
         foreach (var byProject in claude.GroupBy(a => a.Project))
         {
             var project = byProject.Key;
-            var key = (project?.Number ?? "", project is null ? "" : options.ClaudeActivity);
+            var key = (Number: project?.Number ?? "", Activity: project is null ? "" : options.ClaudeActivity);
             if (!groups.TryGetValue(key, out var group))
-                groups[key] = group = new(project, key.Item2);
+                groups[key] = group = new(project, key.Activity);
             // Claude groups gain their shared time unscaled, since Scale has already run.
             var seconds = dayTime.GetValueOrDefault(project ?? Nobody).TotalSeconds;
             group.Seconds += seconds;
@@ -450,7 +450,7 @@ public static class DayBuilder
         }
     }
 
-    /// An entry (#116) short of the minimum is absorbed into the same project's largest entry of the day, so
+    /// An entry short of the minimum is absorbed into the same project's largest entry of the day, so
     /// the day keeps its time.
     static void MergeSmall(Dictionary<(string Number, string Activity), Group> groups, DayOptions options)
     {

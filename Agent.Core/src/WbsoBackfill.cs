@@ -27,7 +27,7 @@ public static class WbsoBackfill
     /// <summary>
     /// Granularity in minutes for the rounded S&amp;O and doubt minutes.
     /// </summary>
-    private const int Unit = 5;
+    internal const int Unit = 5;
 
     /// <summary>
     /// Welke goedgekeurde dagen liggen in een WBSO-periode, met per regel hoeveel minuten S&amp;O
@@ -68,8 +68,8 @@ public static class WbsoBackfill
             // Per project en activiteit wat DayBuilder nu meet: dossier, minuten, S&O en twijfel.
             var measurements = built
                 .GroupBy(d => (Project: d.Project.Number.ToUpperInvariant(), d.Activity))
-                .ToDictionary(g => g.Key, g => (Wbso: g.First().Wbso!, Regel: g.Sum(d => d.Minutes),
-                              S: g.Sum(d => d.WbsoMinutes), D: g.Sum(d => d.WbsoDoubtMinutes)));
+                .ToDictionary(g => g.Key, g => (Wbso: g.First().Wbso!, Minutes: g.Sum(d => d.Minutes),
+                              Research: g.Sum(d => d.WbsoMinutes), Doubt: g.Sum(d => d.WbsoDoubtMinutes)));
 
             // Without approved lines the day is reported as open with all measured time, and only
             // when something was measured.
@@ -105,18 +105,17 @@ public static class WbsoBackfill
                     continue;
                 }
 
-                (string, int, int, int) m;
                 // A measurement counts only if it falls under the same dossier as the rule and has
                 // minutes; otherwise dividing by the measured minutes would be meaningless, and
                 // the whole line goes to doubt.
-                if (measurements.TryGetValue((entry.ProjectNumber.ToUpperInvariant(), entry.Activity), out m) &&
-                    m.Item1 == dossier.Number && m.Item2 > 0)
+                if (measurements.TryGetValue((entry.ProjectNumber.ToUpperInvariant(), entry.Activity), out var m) &&
+                    m.Wbso == dossier.Number && m.Minutes > 0)
                 {
                     // Teller-gewogen op metingen; twijfel is begrensd zodat S&O plus twijfel de regel niet overschrijdt.
-                    var sno = Round((double)entry.Minutes * m.Item3 / m.Item2, entry.Minutes);
+                    var sno = Round((double)entry.Minutes * m.Research / m.Minutes, entry.Minutes);
                     // Doubt is capped at what S&O leaves over, so S&O plus doubt never exceeds the
                     // line even when both round up.
-                    var doubt = Math.Min(Round((double)entry.Minutes * m.Item4 / m.Item2, entry.Minutes), entry.Minutes - sno);
+                    var doubt = Math.Min(Round((double)entry.Minutes * m.Doubt / m.Minutes, entry.Minutes), entry.Minutes - sno);
                     // The index i refers to the position in store.Approved for this day; Apply
                     // writes back by that position, so the order of Approved must stay the same
                     // between Plan and Apply.
@@ -139,7 +138,7 @@ public static class WbsoBackfill
             var approvedKeys = approved.Select(e => (e.ProjectNumber.ToUpperInvariant(), e.Activity)).ToHashSet();
             // Missed is measured S&O and doubt under a project and activity combination that was
             // never approved; it is only reported, never written back.
-            var missed = measurements.Where(s => !approvedKeys.Contains(s.Key)).Sum(s => s.Value.Item3 + s.Value.Item4);
+            var missed = measurements.Where(s => !approvedKeys.Contains(s.Key)).Sum(s => s.Value.Research + s.Value.Doubt);
 
             if (lines.Count > 0 || missed > 0)
             {
@@ -166,7 +165,7 @@ public static class WbsoBackfill
         IReadOnlyList<WbsoProject> wbso, DateOnly from, DateOnly to)
     {
         var matcher = new ProjectMatcher(settings.Pattern(), projects);
-        var totals = new Dictionary<(string, WbsoKind), double>();
+        var totals = new Dictionary<(string App, WbsoKind Kind), double>();
         for (var day = from; day <= to; day = day.AddDays(1))
         {
             var overWbso = wbso.Where(p => p.Covers(day)).ToList();
@@ -192,7 +191,7 @@ public static class WbsoBackfill
             }
         }
         // Sorted from most to least time.
-        return [.. totals.Select(t => (t.Key.Item1, t.Key.Item2, (int)Math.Round(t.Value))).OrderByDescending(t => t.Item3)];
+        return [.. totals.Select(t => (t.Key.App, t.Key.Kind, Minutes: (int)Math.Round(t.Value))).OrderByDescending(t => t.Minutes)];
     }
 
     /// <summary>Zet het aanmelden op de lopende aanmelding. Geeft het aantal regels.</summary>
