@@ -138,9 +138,9 @@ public sealed record AgentSettings
                 // A reachable source refreshes the local cache; an unreachable one falls back to
                 // the last cached local list instead of the empty result of reading it.
                 if (SourceReachable()) store.SetLocalProjects(found);
-                else found = store.CachedProjects("lokaal");
+                else found = store.CachedProjects(LocalStore.LocalSource);
             }
-            var inherited = store.CachedProjects("centraal");
+            var inherited = store.CachedProjects(LocalStore.CentralSource);
             if (inherited.Count > 0)
             {
                 // Centrally inherited projects only fill gaps: a number already found locally

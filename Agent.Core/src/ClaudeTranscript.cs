@@ -102,7 +102,7 @@ public static partial class ClaudeTranscript
             // before the folder hints are added.
             IEnumerable<string> hints = Distinct(changed.Concat(home).Concat(earlierNames).Concat(changedNumbers).Concat(earlierNumbers));
             hints = hints.Concat(located.Select(folder => FolderMark + folder));
-            foreach (var (span_start, span_last) in pieces) spans.Add(new ClaudeSpan(session, span_start, span_last, title, string.Join(HintSeparator, hints)));
+            foreach (var (spanStart, spanLast) in pieces) spans.Add(new ClaudeSpan(session, spanStart, spanLast, title, string.Join(HintSeparator, hints)));
             // Earlier hints carry into later spans, so a follow-up prompt that names no project
             // still gets the last project worked on.
             earlierNames = Distinct(changed.Concat(earlierNames));
@@ -203,7 +203,7 @@ public static partial class ClaudeTranscript
     }
 
     /// The project parts of a piece of text: the pieces between path separators that the pattern recognises, dates left out.
-    private static IEnumerable<string> Names(string text, NumberPattern pattern) => text.Split(Slashes, StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim(Quotes).Replace('|', ' ')).Where(part => pattern.Leading(part) is { } lead && !IsDate(part, lead.Length)).Select(part => Shorten(part, MaxHint).TrimEnd());
+    private static IEnumerable<string> Names(string text, NumberPattern pattern) => text.Split(Slashes, StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim(Quotes).Replace(HintSeparator, ' ')).Where(part => pattern.Leading(part) is { } lead && !IsDate(part, lead.Length)).Select(part => Shorten(part, MaxHint).TrimEnd());
 
     /// The numbers in a piece of text that are not part of a date, in reading order.
     private static IEnumerable<string> Numbers(string text, NumberPattern pattern) => pattern.Find(text)
@@ -275,7 +275,7 @@ public static partial class ClaudeTranscript
         // under a drive root: for C:\a.txt the cut is at index 2, so the path stays as it is.
         if (cut > 2 && path[(cut + 1)..].Contains('.')) path = path[..cut];
         // The '|' is replaced because it separates hints in the joined string.
-        return Shorten(path.Replace('|', ' '), MaxFolder);
+        return Shorten(path.Replace(HintSeparator, ' '), MaxFolder);
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ public sealed class Connection
                 _log.Error($"Uren van {day:d-M-yyyy} zijn nu niet aangekomen; ze gaan bij de volgende synchronisatie opnieuw mee");
             if (result.ProjectsChanged)
             {
-                _log.Info($"Centrale dossierlijst bijgewerkt: {_store.CachedProjects("centraal").Count} dossiers");
+                _log.Info($"Centrale dossierlijst bijgewerkt: {_store.CachedProjects(LocalStore.CentralSource).Count} dossiers");
                 ProjectsChanged?.Invoke();
             }
             // This compares against the snapshot taken before the exchange, so the licence change

@@ -25,7 +25,7 @@ public static partial class Describer
         ["teams"] = "Teams", ["chrome"] = "Chrome", ["msedge"] = "Edge",
         ["firefox"] = "Firefox", ["acrobat"] = "Acrobat", ["acrord32"] = "Acrobat",
         ["explorer"] = "Verkenner", ["layout"] = "LayOut", ["sketchup"] = "SketchUp",
-        ["notepad"] = "Kladblok", ["code"] = "VS Code", ["claude (zelfstandig)"] = "Claude",
+        ["notepad"] = "Kladblok", ["code"] = "VS Code", [ClaudeTranscript.App] = "Claude",
     };
 
     public static string Subject(Segment segment, Project? project)

@@ -100,7 +100,7 @@ public sealed class DevelopmentRuleEdit : INotifyPropertyChanged
         if (name.Length == 0 && number.Length == 0 && folders.Count == 0 && titleWords.Count == 0 && apps.Count == 0)
             return null;
         // The activity's label is the fallback for an unnamed rule
-        if (name.Length == 0) name = activity.Length > 0 ? activity : "Ontwikkeling";
+        if (name.Length == 0) name = activity.Length > 0 ? activity : DevelopmentRule.DefaultActivity;
         // Test projects and ShowTestProjects are carried over but never decide whether a rule is
         // made.
         return new DevelopmentRule(name, folders, apps, titleWords, number, activity, testProjects, ShowTestProjects);

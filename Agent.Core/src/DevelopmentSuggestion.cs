@@ -8,7 +8,6 @@ namespace Agent.Core;
 /// time is worked in, and the application that spent the most time.</summary>
 public sealed record DevelopmentSuggestion(string Folder, string App)
 {
-    private const string ClaudeApp = "claude (zelfstandig)";
     private static readonly char[] Slashes = ['\\', '/'];
 
     /// <summary>The suggestion for the given segments, with null for the folder or application where there is none.</summary>
@@ -21,14 +20,14 @@ public sealed record DevelopmentSuggestion(string Folder, string App)
             // Time is summed in seconds, so a 90-minute segment adds 5400.
             var seconds = segment.Duration.TotalSeconds;
             // A standalone Claude session's folder is the first one its transcript names
-            var folder = segment.App == ClaudeApp
+            var folder = segment.App == ClaudeTranscript.App
                 ? ClaudeTranscript.Folders(segment.Document).FirstOrDefault()
                 : FolderOf(segment.Document);
             // A segment with no folder still counts towards its application; only the folder total
             // skips it.
             if (folder != null) folders[folder] = folders.GetValueOrDefault(folder) + seconds;
             // A standalone Claude session's time is not counted towards any application
-            if (segment.App != ClaudeApp) apps[segment.App] = apps.GetValueOrDefault(segment.App) + seconds;
+            if (segment.App != ClaudeTranscript.App) apps[segment.App] = apps.GetValueOrDefault(segment.App) + seconds;
         }
         return new DevelopmentSuggestion(Top(folders), Top(apps));
     }

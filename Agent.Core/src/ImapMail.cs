@@ -119,7 +119,7 @@ namespace Agent.Core
                 client.Connect(
                     _account.Host.Trim(),
                     _account.Port,
-                    Security ?? (_account.Port == 993 ? SecureSocketOptions.SslOnConnect
+                    Security ?? (_account.Port == ImapAccount.SslPort ? SecureSocketOptions.SslOnConnect
                                                       : SecureSocketOptions.StartTls));
                 client.Authenticate(
                     _account.User.Trim().Length > 0 ? _account.User.Trim() : _account.Address.Trim(),

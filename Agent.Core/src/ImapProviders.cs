@@ -10,18 +10,18 @@ namespace Agent.Core
         /// <summary>Known providers, by the domain they serve → the server guess.</summary>
         private static readonly (string[] Domains, ImapGuess Guess)[] Known =
         {
-            (new[] { "gmail.com", "googlemail.com" }, new ImapGuess("imap.gmail.com", 993, true, false)),
-            (new[] { "icloud.com", "me.com", "mac.com" }, new ImapGuess("imap.mail.me.com", 993, true, false)),
-            (new[] { "yahoo.com", "yahoo.nl", "ymail.com" }, new ImapGuess("imap.mail.yahoo.com", 993, true, false)),
+            (new[] { "gmail.com", "googlemail.com" }, new ImapGuess("imap.gmail.com", ImapAccount.SslPort, true, false)),
+            (new[] { "icloud.com", "me.com", "mac.com" }, new ImapGuess("imap.mail.me.com", ImapAccount.SslPort, true, false)),
+            (new[] { "yahoo.com", "yahoo.nl", "ymail.com" }, new ImapGuess("imap.mail.yahoo.com", ImapAccount.SslPort, true, false)),
 
-            (new[] { "kpnmail.nl", "planet.nl", "home.nl", "hetnet.nl", "kpnplanet.nl" }, new ImapGuess("imap.kpnmail.nl", 993, false, false)),
-            (new[] { "ziggo.nl", "upcmail.nl", "casema.nl", "chello.nl", "quicknet.nl" }, new ImapGuess("imap.ziggo.nl", 993, false, false)),
-            (new[] { "xs4all.nl" }, new ImapGuess("imap.xs4all.nl", 993, false, false)),
-            (new[] { "gmx.de", "gmx.net", "gmx.com" }, new ImapGuess("imap.gmx.net", 993, false, false)),
-            (new[] { "web.de" }, new ImapGuess("imap.web.de", 993, false, false)),
-            (new[] { "orange.fr" }, new ImapGuess("imap.orange.fr", 993, false, false)),
+            (new[] { "kpnmail.nl", "planet.nl", "home.nl", "hetnet.nl", "kpnplanet.nl" }, new ImapGuess("imap.kpnmail.nl", ImapAccount.SslPort, false, false)),
+            (new[] { "ziggo.nl", "upcmail.nl", "casema.nl", "chello.nl", "quicknet.nl" }, new ImapGuess("imap.ziggo.nl", ImapAccount.SslPort, false, false)),
+            (new[] { "xs4all.nl" }, new ImapGuess("imap.xs4all.nl", ImapAccount.SslPort, false, false)),
+            (new[] { "gmx.de", "gmx.net", "gmx.com" }, new ImapGuess("imap.gmx.net", ImapAccount.SslPort, false, false)),
+            (new[] { "web.de" }, new ImapGuess("imap.web.de", ImapAccount.SslPort, false, false)),
+            (new[] { "orange.fr" }, new ImapGuess("imap.orange.fr", ImapAccount.SslPort, false, false)),
 
-            (new[] { "outlook.com", "hotmail.com", "hotmail.nl", "live.com", "live.nl", "msn.com" }, new ImapGuess("outlook.office365.com", 993, false, true)),
+            (new[] { "outlook.com", "hotmail.com", "hotmail.nl", "live.com", "live.nl", "msn.com" }, new ImapGuess("outlook.office365.com", ImapAccount.SslPort, false, true)),
         };
 
         /// <summary>Where the mail lives for any address. Unknown domains are guessed as imap.&lt;domain&gt;,
@@ -46,7 +46,7 @@ namespace Agent.Core
                 if (Array.Exists(domains, d => d == domain))
                     return guess;
 
-            return new ImapGuess("imap." + domain, 993, false, false);
+            return new ImapGuess("imap." + domain, ImapAccount.SslPort, false, false);
         }
     }
 }

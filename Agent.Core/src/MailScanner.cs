@@ -15,21 +15,20 @@ public sealed class MailScanner(LocalStore store)
     public int? Run(IMailSource source, ProjectMatcher matcher, DateTimeOffset now)
     {
         // The purge runs before the empty-project check, so seen-mail and suggestion records still
-        // age out when no budget projects exist. The literals 60 and 30 match SeenDays and
-        // SuggestionDays.
+        // age out when no budget projects exist.
         var projects = _store.BudgetProjects();
-        _store.ForgetMail(now.AddDays(-60.0), DateOnly.FromDateTime(now.AddDays(-30.0).DateTime));
+        _store.ForgetMail(now.AddDays(-SeenDays), DateOnly.FromDateTime(now.AddDays(-SuggestionDays).DateTime));
         if (projects.Count == 0) return 0;
         // The one-hour overlap catches mail that arrives late. Messages already handled are
         // skipped by the MailSeen check, so the overlap adds no duplicates.
-        DateTimeOffset since = _store.MailCheckedUntil() is DateTimeOffset d ? d.AddHours(-1.0) : now.AddDays(-14.0);
+        DateTimeOffset since = _store.MailCheckedUntil() is DateTimeOffset d ? d.AddHours(-1.0) : now.AddDays(-FirstDays);
         // The window never reaches back more than FirstDays (14) days, even after a long pause.
-        if (since < now.AddDays(-14.0)) since = now.AddDays(-14.0);
-        System.Collections.Generic.IReadOnlyList<MailMessage>? messages = source.ReceivedSince(since, MaxPerRound);
+        if (since < now.AddDays(-FirstDays)) since = now.AddDays(-FirstDays);
+        var messages = source.ReceivedSince(since, MaxPerRound);
         // Null means the source could not be read. The checkpoint stays where it was, so the same
         // window is retried next round.
         if (messages == null) return null;
-        System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyList<string>> contacts = _store.MailContacts();
+        var contacts = _store.MailContacts();
         int added = 0;
         // Oldest first, so when a thread has several messages the latest one is applied last to
         // its suggestion.
@@ -41,7 +40,7 @@ public sealed class MailScanner(LocalStore store)
             MailMatch? match = MailProjects.Match(message, matcher, projects, c => _store.ConversationProject(Hash(c)), contacts, source.OwnAddress);
             if (match is null)
             {
-                _store.MarkMailSeen(id, thread, "", "geen dossier", now);
+                _store.MarkMailSeen(id, thread, "", MailOutcome.NoProject, now);
                 continue;
             }
 
@@ -49,7 +48,7 @@ public sealed class MailScanner(LocalStore store)
             // never produce a new suggestion.
             bool settled = thread.Length > 0 && _store.ConversationSettled(thread, match.ProjectNumber);
             ChangeRequest change = settled ? new ChangeRequest(0, "") : ChangeRequestScore.Of(message);
-            if (change.Score < 5) { _store.MarkMailSeen(id, thread, match.ProjectNumber, settled ? "geregeld" : "te laag", now); continue; }
+            if (change.Score < ChangeRequestScore.Threshold) { _store.MarkMailSeen(id, thread, match.ProjectNumber, settled ? MailOutcome.Settled : MailOutcome.Low, now); continue; }
             string subject = MailText.CleanSubject(message.Subject);
             Project? found = matcher.Match(subject);
             // Removes the matched project number from the subject. Short leftovers (under 4
@@ -57,7 +56,7 @@ public sealed class MailScanner(LocalStore store)
             string rest = found is null ? subject : System.Text.RegularExpressions.Regex.Replace(subject, System.Text.RegularExpressions.Regex.Escape(found.Number), "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim(' ', '-', ':', '–', '|');
             string title = MailText.Clip(rest.Length >= 4 ? rest : change.Sentence, 80);
             if (_store.AddOrUpdateSuggestion(thread.Length > 0 ? thread : id, match.ProjectNumber, message.Received, message.From.Trim().ToLowerInvariant(), MailText.Clip(change.Sentence, 200), title, change.Score, DateOnly.FromDateTime(message.Received.LocalDateTime))) added++;
-            _store.MarkMailSeen(id, thread, match.ProjectNumber, "voorgesteld", now);
+            _store.MarkMailSeen(id, thread, match.ProjectNumber, MailOutcome.Suggested, now);
         }
 
         // A full batch of 200 may be truncated, so the checkpoint only advances to the newest

@@ -46,7 +46,7 @@ public static class WbsoClassifier
     public static WbsoKind Classify(Segment segment, IReadOnlyList<Segment> claude)
     {
         // Wat Claude zelfstandig heeft afgehandeld telt niet als WBSO-tijd.
-        if (segment.App == "claude (zelfstandig)") return WbsoKind.None;
+        if (segment.App == ClaudeTranscript.App) return WbsoKind.None;
 
         // Wat iets anders bewijst gaat boven wat het ontwikkelen bewijst.
         if (OtherApps.Contains(segment.App) || Has(segment, OtherWords)) return WbsoKind.Other;
@@ -72,7 +72,7 @@ public static class WbsoClassifier
 
     // Wat Claude daags voor deze wijze heeft behandeld.
     public static IReadOnlyList<Segment> ClaudeFor(DevelopmentRule? rule, DayOptions options) =>
-        rule is null ? [] : [.. options.Claude.Where(c => options.Development.MatchClaude(c.Document) is { } m && m.Item1.Rule == rule)];
+        rule is null ? [] : [.. options.Claude.Where(c => options.Development.MatchClaude(c.Document) is { } m && m.Rule.Rule == rule)];
 
     // Het project dat wat aan die ontwikkeling is gedaan erin kan.
     public static WbsoProject? ProjectFor(IEnumerable<WbsoProject> projects, DevelopmentRule? rule, DateOnly day) =>
