@@ -72,28 +72,28 @@ public static class BudgetAlerts
     {
         var budgets = store.Budgets();
         if (budgets.Count is 0) return [];
-        var pordal = store.ApprovedProjects();
-        var eerGemeld = store.BudgetNotified();
-        var uitgaande = new List<BudgetAlert>();
+        var approvedProjects = store.ApprovedProjects();
+        var notified = store.BudgetNotified();
+        var alerts = new List<BudgetAlert>();
         var view = BudgetProgress.For(budgets, store.UnsentEntries(), Array.Empty<ApprovedEntry>(), Array.Empty<(string, int)>());
         foreach (var status in view.Values)
         {
-            var nummer = status.Budget.ProjectNumber;
+            var number = status.Budget.ProjectNumber;
             // A project never notified reads as 0, which is taken to be the lowest level.
-            var eerder = (BudgetLevel)eerGemeld.GetValueOrDefault(nummer);
-            if (status.Level == eerder) continue;
+            var previous = (BudgetLevel)notified.GetValueOrDefault(number);
+            if (status.Level == previous) continue;
             // The new level is recorded even when no alert follows. A drop resets the record, so
             // crossing upward again alerts again.
-            store.SetBudgetNotified(nummer, (int)status.Level);
+            store.SetBudgetNotified(number, (int)status.Level);
             // Projects that are not approved update their recorded level silently, so approving
             // one later does not replay an old crossing.
-            if (status.Level < eerder || !pordal.Contains(nummer)) continue;
-            var uren = BudgetView.Format(status.UsedMinutes);
-            var hele = BudgetView.Format(status.Budget.BudgetMinutes);
-            uitgaande.Add(new BudgetAlert(nummer, status.Level, status.Level == BudgetLevel.Over
-                ? Strings.BudgetAlertOver(nummer, Strings.BudgetHours(uren, hele))
-                : Strings.BudgetAlertWarning(nummer, status.Percent, Strings.BudgetHours(uren, hele))));
+            if (status.Level < previous || !approvedProjects.Contains(number)) continue;
+            var used = BudgetView.Format(status.UsedMinutes);
+            var total = BudgetView.Format(status.Budget.BudgetMinutes);
+            alerts.Add(new BudgetAlert(number, status.Level, status.Level == BudgetLevel.Over
+                ? Strings.BudgetAlertOver(number, Strings.BudgetHours(used, total))
+                : Strings.BudgetAlertWarning(number, status.Percent, Strings.BudgetHours(used, total))));
         }
-        return uitgaande;
+        return alerts;
     }
 }

@@ -37,7 +37,7 @@ public static partial class ChangeRequestScore
 
         // The subject is cleaned before splitting so it can score as a sentence of its own.
         var sentences = Sentences(MailText.CleanSubject(mail.Subject)).Concat(Sentences(sent)).ToList();
-        var best = ("", 0);
+        var best = (Sentence: "", Score: 0);
         var extra = false;
         var change = false;
         var asked = false;
@@ -46,37 +46,37 @@ public static partial class ChangeRequestScore
             // "Extra informatie" and the like answer a question of ours; they do not mean "extra".
             var stripped = Remove(sentence, NotExtra);
 
-            var oppg = Has(stripped, Extra);
-            var aanpas = Has(stripped, Change);
+            var hasExtra = Has(stripped, Extra);
+            var hasChange = Has(stripped, Change);
             // The request test reads the unstripped sentence, so a request word inside a removed
             // phrase still counts.
-            var wens = sentence.Contains('?') || Has(sentence, Request);
-            extra |= oppg;
-            change |= aanpas;
-            asked |= (oppg || aanpas) && wens;
+            var requested = sentence.Contains('?') || Has(sentence, Request);
+            extra |= hasExtra;
+            change |= hasChange;
+            asked |= (hasExtra || hasChange) && requested;
 
             // Each sentence scores at most 8: 3 for extra work, 3 for a change, 2 more when either
             // comes with a question mark or a request word.
-            var score = (oppg ? 3 : 0) + (aanpas ? 3 : 0) + ((oppg || aanpas) && wens ? 2 : 0);
+            var score = (hasExtra ? 3 : 0) + (hasChange ? 3 : 0) + ((hasExtra || hasChange) && requested ? 2 : 0);
             // Strictly greater keeps the first of equal sentences, and the subject comes first;
             // with no scoring sentence the result is empty.
-            if (score > best.Item2)
+            if (score > best.Score)
                 best = (sentence, score);
         }
         // The mail score takes each signal once, whichever sentence carried it, so one sentence
         // with "extra" and another with "wijzigen?" give 3 + 3 + 2 = 8.
-        var score2 = (extra ? 3 : 0) + (change ? 3 : 0) + (asked ? 2 : 0);
+        var total = (extra ? 3 : 0) + (change ? 3 : 0) + (asked ? 2 : 0);
 
         if (mail.AttachmentNames.Any(IsRevisedDrawing))
-            score2 += 2;
+            total += 2;
 
         // Invoices, reminders and thanks count against the mail unless something was asked.
         if (Has(text, Against) && !asked)
-            score2 -= 3;
+            total -= 3;
 
         // The penalty can push the score below zero; it is floored at 0, so an invoice with a
         // revised drawing scores 0 + 2 - 3, which becomes 0.
-        return new ChangeRequest(Math.Max(0, score2), best.Item1);
+        return new ChangeRequest(Math.Max(0, total), best.Sentence);
     }
 
     /// <summary>

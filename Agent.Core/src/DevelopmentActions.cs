@@ -20,9 +20,9 @@ public static class DevelopmentActions
     /// draftproject gaat, anders de regel met dit projectnummer.
     public static string DevelopmentFor(AgentSettings settings, string projectNumber,
         string? draftNumber, string? draftDevelopment) =>
-        draftDevelopment is { Length: > 0 } regel
+        draftDevelopment is { Length: > 0 } rule
         && string.Equals(projectNumber, draftNumber, StringComparison.OrdinalIgnoreCase)
-            ? regel
+            ? rule
             : settings.DevelopmentRules.FirstOrDefault(r =>
                 r.ProjectNumber.Trim().Length > 0
                 && string.Equals(r.ProjectNumber.Trim(), projectNumber, StringComparison.OrdinalIgnoreCase))?.Name

@@ -76,8 +76,8 @@ public sealed partial class DevelopmentMatcher
     public (Development Rule, string Path)? MatchClaude(string hints) =>
         ClaudeTranscript.Folders(hints).ToList() is { } paths
             ? _rules.Select(d => paths.FirstOrDefault(path =>
-                d.Rule.Folders.Any(folder => InFolder(path, folder))) is { } project
-                ? ((Development Rule, string Path)?)(d, project) : null).FirstOrDefault(r => r is not null)
+                d.Rule.Folders.Any(folder => InFolder(path, folder))) is { } found
+                ? ((Development Rule, string Path)?)(d, found) : null).FirstOrDefault(r => r is not null)
             : null;
 
     /// Het eerste testproject van de regel dat als heel woord in de tekst staat.

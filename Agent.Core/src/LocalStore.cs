@@ -96,10 +96,10 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using (var clear = _db.CreateCommand())
             {
-                clear.Transaction = db;
+                clear.Transaction = transaction;
                 // The range is half-open on the start time. An event that starts before from but
                 // runs into the range is kept by this replace.
                 clear.CommandText = "DELETE FROM calendar_event WHERE start_ms >= $from AND start_ms < $to";
@@ -109,7 +109,7 @@ public sealed class LocalStore : IDisposable
             }
 
             using var insert = _db.CreateCommand();
-            insert.Transaction = db;
+            insert.Transaction = transaction;
             insert.CommandText =
                 """
                 INSERT OR REPLACE INTO calendar_event (id, start_ms, end_ms, offset_min, subject, location, private, all_day, free)
@@ -146,7 +146,7 @@ public sealed class LocalStore : IDisposable
                 insert.ExecuteNonQuery();
             }
 
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -289,9 +289,9 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using var command = _db.CreateCommand();
-            command.Transaction = db;
+            command.Transaction = transaction;
             command.CommandText =
                 """
                 INSERT INTO segment (start_ms, end_ms, offset_min, app, title, document)
@@ -314,7 +314,7 @@ public sealed class LocalStore : IDisposable
                 document.Value = segment.Document ?? (object)DBNull.Value;
                 command.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -328,9 +328,9 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using var command = _db.CreateCommand();
-            command.Transaction = db;
+            command.Transaction = transaction;
             // The WHERE makes the whole thing conditional: if something in it overlaps, the statement
             // inserts 0 rows.
             command.CommandText =
@@ -363,7 +363,7 @@ public sealed class LocalStore : IDisposable
                 // the key.
                 if (command.ExecuteNonQuery() == 1) added++; else skipped++;
             }
-            db.Commit();
+            transaction.Commit();
             return (added, skipped);
         }
     }
@@ -456,9 +456,9 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using var command = _db.CreateCommand();
-            command.Transaction = db;
+            command.Transaction = transaction;
             command.CommandText = sql;
             // The fixed parameters are bound once, before $start. Only $start changes per
             // iteration. Both statements in the SQL use the same values.
@@ -469,7 +469,7 @@ public sealed class LocalStore : IDisposable
                 start.Value = s.ToUnixTimeMilliseconds();
                 command.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -483,9 +483,9 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using var command = _db.CreateCommand();
-            command.Transaction = db;
+            command.Transaction = transaction;
             command.CommandText =
                 """
                 INSERT INTO claude_time (session, start_ms, end_ms, offset_min, title, hints)
@@ -508,7 +508,7 @@ public sealed class LocalStore : IDisposable
                 hints.Value = span.Hints;
                 command.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -536,7 +536,7 @@ public sealed class LocalStore : IDisposable
                 segments.Add(new Segment(
                     DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(0)).ToOffset(offset),
                     DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(1)).ToOffset(offset),
-                    "claude (zelfstandig)",
+                    ClaudeTranscript.App,
                     reader.IsDBNull(3) ? null : reader.GetString(3),
                     reader.IsDBNull(4) ? null : reader.GetString(4),
                     reader.IsDBNull(5) ? null : reader.GetString(5)));
@@ -626,10 +626,10 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using (var clear = _db.CreateCommand())
             {
-                clear.Transaction = db;
+                clear.Transaction = transaction;
                 // Approving replaces the whole day. An empty list leaves the day with no entries,
                 // and ApprovedAt then returns null for it.
                 clear.CommandText = "DELETE FROM approved_entry WHERE day = $day";
@@ -641,7 +641,7 @@ public sealed class LocalStore : IDisposable
             foreach (var entry in entries)
             {
                 using var command = _db.CreateCommand();
-                command.Transaction = db;
+                command.Transaction = transaction;
                 command.CommandText =
                     """
                     INSERT INTO approved_entry (day, line, project_number, project_name, activity, minutes, description, approved_ms, extra, development, tested, wbso, wbso_min, wbso_doubt_min)
@@ -667,7 +667,7 @@ public sealed class LocalStore : IDisposable
                 command.ExecuteNonQuery();
             }
 
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -718,17 +718,17 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             foreach (var day in days)
             {
                 using var command = _db.CreateCommand();
-                command.Transaction = db;
+                command.Transaction = transaction;
                 // OR IGNORE is what makes locking the same day twice a no-op.
                 command.CommandText = "INSERT OR IGNORE INTO locked_day (day) VALUES ($day)";
                 command.Parameters.AddWithValue("$day", day.ToString("O"));
                 command.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -818,10 +818,10 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using (var flag = _db.CreateCommand())
             {
-                flag.Transaction = db;
+                flag.Transaction = transaction;
                 // This is mark and sweep. Every row is first flagged stale, and the upserts below
                 // re-flag the ones still listed. Whatever stays at 0 is deleted after the loop. An
                 // empty input therefore clears the whole table.
@@ -832,7 +832,7 @@ public sealed class LocalStore : IDisposable
             foreach (var budget in budgets)
             {
                 using var command = _db.CreateCommand();
-                command.Transaction = db;
+                command.Transaction = transaction;
                 command.CommandText =
                     """
                     INSERT INTO budget (project_number, budget_min, used_min, warn_percent, current) VALUES ($number, $budget, $used, $warn, 1)
@@ -847,14 +847,14 @@ public sealed class LocalStore : IDisposable
 
             using (var purge = _db.CreateCommand())
             {
-                purge.Transaction = db;
+                purge.Transaction = transaction;
                 // This must run after the loop and inside the same transaction. Running it earlier
                 // would delete rows that are about to be re-flagged, and readers never see a
                 // half-replaced list.
                 purge.CommandText = "DELETE FROM budget WHERE current = 0";
                 purge.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -880,10 +880,10 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             using (var clear = _db.CreateCommand())
             {
-                clear.Transaction = db;
+                clear.Transaction = transaction;
                 clear.CommandText = "DELETE FROM budget_project";
                 clear.ExecuteNonQuery();
             }
@@ -891,12 +891,12 @@ public sealed class LocalStore : IDisposable
             foreach (var number in projectNumbers)
             {
                 using var command = _db.CreateCommand();
-                command.Transaction = db;
+                command.Transaction = transaction;
                 command.CommandText = "INSERT OR IGNORE INTO budget_project (project_number) VALUES ($number)";
                 command.Parameters.AddWithValue("$number", number);
                 command.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -1104,8 +1104,8 @@ public sealed class LocalStore : IDisposable
             {
                 // The dictionary is built as mutable lists, then exposed read-only below.
                 // Addresses are read in ascending order.
-                if (!contacts.TryGetValue(reader.GetString(0), out var key)) contacts[reader.GetString(0)] = key = [];
-                key.Add(reader.GetString(1));
+                if (!contacts.TryGetValue(reader.GetString(0), out var projects)) contacts[reader.GetString(0)] = projects = [];
+                projects.Add(reader.GetString(1));
             }
             return contacts.ToDictionary(r => r.Key, r => (IReadOnlyList<string>)r.Value, StringComparer.OrdinalIgnoreCase);
         }
@@ -1139,7 +1139,7 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            (long Id, string State, long Weighed)? existing = null;
+            (long Id, string State, long Received)? existing = null;
             {
                 using var find = _db.CreateCommand();
                 // The project match ignores case, so "ab12" and "AB12" in one thread land on the
@@ -1158,7 +1158,7 @@ public sealed class LocalStore : IDisposable
                 // as it is.
                 if (known.State != MailSuggestionState.Open.ToString()) return false;
                 // An older message must not pull an open suggestion backwards in time — it was already laid out on that code.
-                if (known.Weighed >= received.ToUnixTimeMilliseconds()) return false;
+                if (known.Received >= received.ToUnixTimeMilliseconds()) return false;
                 using var update = _db.CreateCommand();
                 update.CommandText = "UPDATE mail_suggestion SET received_ms = $received, offset_min = $offset, sender = $sender, quote = $quote, score = $score WHERE id = $id";
                 update.Parameters.AddWithValue("$received", received.ToUnixTimeMilliseconds());
@@ -1417,11 +1417,11 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            using var db = _db.BeginTransaction();
+            using var transaction = _db.BeginTransaction();
             foreach (var (line, wbso, minutes, doubt) in lines)
             {
                 using var command = _db.CreateCommand();
-                command.Transaction = db;
+                command.Transaction = transaction;
                 // A line number that does not exist for this day updates nothing, and does not
                 // throw.
                 command.CommandText = "UPDATE approved_entry SET wbso = $wbso, wbso_min = $min, wbso_doubt_min = $doubt WHERE day = $day AND line = $line";
@@ -1434,14 +1434,14 @@ public sealed class LocalStore : IDisposable
             }
             using (var mark = _db.CreateCommand())
             {
-                mark.Transaction = db;
+                mark.Transaction = transaction;
                 // The day's push mark is removed without touching approved_ms, so PendingDays
                 // lists the day again on the next push.
                 mark.CommandText = "DELETE FROM pushed_day WHERE day = $day";
                 mark.Parameters.AddWithValue("$day", day.ToString("O"));
                 mark.ExecuteNonQuery();
             }
-            db.Commit();
+            transaction.Commit();
         }
     }
 
@@ -1531,10 +1531,10 @@ public sealed class LocalStore : IDisposable
     /// </summary>
     private void ReplaceProjects(string source, IEnumerable<Project> projects)
     {
-        using var db = _db.BeginTransaction();
+        using var transaction = _db.BeginTransaction();
         using (var clear = _db.CreateCommand())
         {
-            clear.Transaction = db;
+            clear.Transaction = transaction;
             // The delete is scoped to one source, so replacing local projects never touches the
             // central list, and the reverse.
             clear.CommandText = "DELETE FROM project_cache WHERE source = $source";
@@ -1544,7 +1544,7 @@ public sealed class LocalStore : IDisposable
         foreach (var project in projects)
         {
             using var insert = _db.CreateCommand();
-            insert.Transaction = db;
+            insert.Transaction = transaction;
             // OR IGNORE: the service list has no duplicate codes, but a local upload can contain them.
             insert.CommandText = "INSERT OR IGNORE INTO project_cache (source, number, name) VALUES ($source, $number, $name)";
             insert.Parameters.AddWithValue("$source", source);
@@ -1552,7 +1552,7 @@ public sealed class LocalStore : IDisposable
             insert.Parameters.AddWithValue("$name", project.Name);
             insert.ExecuteNonQuery();
         }
-        db.Commit();
+        transaction.Commit();
     }
 
     public void Dispose() => _db.Dispose();

@@ -76,9 +76,9 @@ public static class MeetingSuggester
             // the location.
             var project = ev.Private ? null : matcher.Match(ev.Subject) ?? matcher.Match(ev.Location);
             // Flags any away period overlapping the clipped event, even by a moment.
-            var away2 = breaks.Any(a => a.End > start && a.Start < end);
+            var wasAway = breaks.Any(a => a.End > start && a.Start < end);
             result.Add(new MeetingSuggestion(ev, free, (int)Math.Round(freeTime.TotalMinutes,
-                MidpointRounding.AwayFromZero), project, away2));
+                MidpointRounding.AwayFromZero), project, wasAway));
         }
         return result;
     }

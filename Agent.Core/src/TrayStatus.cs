@@ -31,19 +31,19 @@ public static class TrayStatus
         var index = assigned.ToList().FindIndex(a => a.Segment.Start == current.Start);
         if (index < 0) return null;
 
-        var now = assigned[index];
-        var since = now.Segment.Start;
+        var running = assigned[index];
+        var since = running.Segment.Start;
         for (var i = index - 1; i >= 0; i--)
         {
             var before = assigned[i];
             // Walk back while the project stays the same and each gap is at most five minutes; a
             // 6-minute gap or another project ends the unbroken run.
-            if (!Same(before.Project, now.Project) || since - before.Segment.End > Continuous) break;
+            if (!Same(before.Project, running.Project) || since - before.Segment.End > Continuous) break;
             since = before.Segment.Start;
         }
 
-        var subject = Describer.Subject(current, now.Project);
-        return new NowWorking(now.Project, Describer.AppName(current.App), subject, since);
+        var subject = Describer.Subject(current, running.Project);
+        return new NowWorking(running.Project, Describer.AppName(current.App), subject, since);
     }
 
     // De blokken van vandaag, hoeveel projecten er zijn geraakt en hoeveel minuten er open liggen.

@@ -5,7 +5,7 @@ namespace Agent.Core;
 public static class WbsoActions
 {
     // Welke WBSO-minuten een goedgekeurde regel meekrijgt.
-    public static (string Wbso, int Wbso2, int WbsoDoubt) Approve(string wbso, string draftNumber, int draftMinutes,
+    public static (string Wbso, int WbsoMinutes, int WbsoDoubt) Approve(string wbso, string draftNumber, int draftMinutes,
         int wbsoMinutes, int doubtMinutes, string number, int minutes, bool? decision)
     {
         // Wat aan geen programma gebonden is wordt ook niet aangevraagd, en wat niet met het getekende project

@@ -30,11 +30,11 @@ public static partial class DossierFinder
     public static IReadOnlyList<NumberShape> SuggestShapes(IEnumerable<ScanCandidate> candidates, int max = 6)
     {
         // Materialise once, because the input may be enumerated a second time for the fallback.
-        var candidates0 = candidates as IReadOnlyCollection<ScanCandidate> ?? candidates.ToList();
-        var suggested = Count(candidates0.Where(c => !c.Weak), max);
+        var list = candidates as IReadOnlyCollection<ScanCandidate> ?? candidates.ToList();
+        var suggested = Count(list.Where(c => !c.Weak), max);
         // Weak candidates are used only when the strong ones produce no shape at all, not to top
         // up a short list.
-        return suggested.Count > 0 ? suggested : Count(candidates0, max);
+        return suggested.Count > 0 ? suggested : Count(list, max);
     }
 
     private static IReadOnlyList<NumberShape> Count(IEnumerable<ScanCandidate> candidates, int max)
@@ -119,7 +119,7 @@ public static partial class DossierFinder
     // ergens in de tekst (de tekst zonder het getal is de naam).
     public static IReadOnlyList<ScanResult> Merge(IEnumerable<ScanCandidate> candidates, NumberPattern pattern)
     {
-        var hits = new Dictionary<string, List<(ScanCandidate, string name)>>(StringComparer.OrdinalIgnoreCase);
+        var hits = new Dictionary<string, List<(ScanCandidate Candidate, string Name)>>(StringComparer.OrdinalIgnoreCase);
         foreach (var candidate in candidates)
         {
             string number, name;
@@ -152,8 +152,8 @@ public static partial class DossierFinder
             }
 
             if (number is null) continue;
-            if (!hits.TryGetValue(number, out var bron)) hits[number] = bron = [];
-            bron.Add((candidate, name));
+            if (!hits.TryGetValue(number, out var finds)) hits[number] = finds = [];
+            finds.Add((candidate, name));
         }
 
         // Sterke vindplaatsen vóór zwakke, daarna de rang van de bron; de naam komt van de eerste
@@ -162,19 +162,19 @@ public static partial class DossierFinder
         {
             // OrderBy on a bool puts false (strong) before true (weak). Within each group, the
             // source rank decides.
-            var ordered = pair.Value.OrderBy(f => f.Item1.Weak).ThenBy(f => ScanSources.Rank(f.Item1.Source)).ToList();
+            var ordered = pair.Value.OrderBy(f => f.Candidate.Weak).ThenBy(f => ScanSources.Rank(f.Candidate.Source)).ToList();
             var best = ordered[0];
             // With at least one strong find, only strong finds supply the name. The first
             // non-empty name in sort order wins, so a weak find never names a number that also has
             // a strong find.
-            var bestName = ordered.Where(f => !f.Item1.Weak || ordered.All(o => o.Item1.Weak)).Select(f => f.name).FirstOrDefault(n => n.Length > 0) ?? "";
+            var bestName = ordered.Where(f => !f.Candidate.Weak || ordered.All(o => o.Candidate.Weak)).Select(f => f.Name).FirstOrDefault(n => n.Length > 0) ?? "";
             return new ScanResult(
                 pair.Key,
-                ordered.All(f => f.Item1.Weak) ? "" : bestName, // verzonnen naam is erger dan lege naam
-                best.Item1.Source,
-                ordered.Select(f => f.Item1.Source).Distinct().ToList(),
-                ordered.Select(f => f.Item1.Location).Where(l => l.Length > 0).Distinct().Take(5).ToList(),
-                ordered.All(f => f.Item1.Weak));
+                ordered.All(f => f.Candidate.Weak) ? "" : bestName, // verzonnen naam is erger dan lege naam
+                best.Candidate.Source,
+                ordered.Select(f => f.Candidate.Source).Distinct().ToList(),
+                ordered.Select(f => f.Candidate.Location).Where(l => l.Length > 0).Distinct().Take(5).ToList(),
+                ordered.All(f => f.Candidate.Weak));
         }).OrderBy(r => r.Number, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
@@ -223,7 +223,7 @@ public static partial class DossierFinder
 
         // Afstand tot de nummerkolom: eerst de kolommen rechts ervan, de dichtstbijzijnde voorop,
         // daarna die links ervan.
-        static int Naast(int column, int numberColumn, int width) => column > numberColumn ? column - numberColumn : width + column;
+        static int Distance(int column, int numberColumn, int width) => column > numberColumn ? column - numberColumn : width + column;
 
         // The first row is treated as a header only when its number-column cell is not itself a
         // number. In both cases it is excluded or included consistently by the filter below.
@@ -240,7 +240,7 @@ public static partial class DossierFinder
                 _ => 2,
             }) // naamkop, dan klantkop, dan een andere kop, dan geen kop
             .ThenByDescending(c => rows.Count(r => c < r.Count && r[c].Trim().Any(char.IsLetter))) // de meeste cellen met letters
-            .ThenBy(c => Naast(c, numberColumn, width)) // dichter bij het getal gaat voor
+            .ThenBy(c => Distance(c, numberColumn, width)) // dichter bij het getal gaat voor
             .Cast<int?>().FirstOrDefault();
 
         // Only rows whose number cell passes IsNumber become candidates, so a header row never
@@ -248,7 +248,7 @@ public static partial class DossierFinder
         return rows.Where(r => numberColumn < r.Count && IsNumber(r[numberColumn].Trim(), pattern))
             .Select(r => new ScanCandidate(
                 r[numberColumn].Trim(),
-                "lijst",
+                ScanSources.List,
                 location,
                 false,
                 column is { } c && c < r.Count ? Clean(r[c]) : ""))
