@@ -91,23 +91,23 @@ public static partial class ClaudeTranscript
         void Emit()
         {
             Close();
-            var changed = names.Ranked();
-            var changedNumbers = numbers.Ranked();
-            var changedFolders = folders.Ranked();
+            var spanNames = names.Ranked();
+            var spanNumbers = numbers.Ranked();
+            var spanFolders = folders.Ranked();
             // Folders rank as: those used in this span, then the session's working folder, then
             // those from earlier spans, capped at five.
-            var located = Distinct(changedFolders.Concat(homeFolder is null ? [] : [homeFolder]).Concat(earlierFolders), MaxFolders);
+            var located = Distinct(spanFolders.Concat(homeFolder is null ? [] : [homeFolder]).Concat(earlierFolders), MaxFolders);
             // Names from this span come first, then the parts of the working folder from the
             // innermost outwards, then earlier names, then numbers; the list is capped at ten
             // before the folder hints are added.
-            IEnumerable<string> hints = Distinct(changed.Concat(home).Concat(earlierNames).Concat(changedNumbers).Concat(earlierNumbers));
+            IEnumerable<string> hints = Distinct(spanNames.Concat(home).Concat(earlierNames).Concat(spanNumbers).Concat(earlierNumbers));
             hints = hints.Concat(located.Select(folder => FolderMark + folder));
             foreach (var (spanStart, spanLast) in pieces) spans.Add(new ClaudeSpan(session, spanStart, spanLast, title, string.Join(HintSeparator, hints)));
             // Earlier hints carry into later spans, so a follow-up prompt that names no project
             // still gets the last project worked on.
-            earlierNames = Distinct(changed.Concat(earlierNames));
-            earlierNumbers = Distinct(changedNumbers.Concat(earlierNumbers));
-            earlierFolders = Distinct(changedFolders.Concat(earlierFolders), MaxFolders);
+            earlierNames = Distinct(spanNames.Concat(earlierNames));
+            earlierNumbers = Distinct(spanNumbers.Concat(earlierNumbers));
+            earlierFolders = Distinct(spanFolders.Concat(earlierFolders), MaxFolders);
             pieces.Clear();
             names.Clear();
             numbers.Clear();

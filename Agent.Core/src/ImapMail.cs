@@ -45,7 +45,7 @@ namespace Agent.Core
                 var uids = inbox.Search(SearchQuery.DeliveredAfter(since.LocalDateTime.Date.AddDays(-1)));
                 // An empty UID set is never passed to Fetch; the empty list is used in its place.
                 var summaries = uids.Count == 0
-                    ? (IList<IMessageSummary>)System.Array.Empty<IMessageSummary>()
+                    ? System.Array.Empty<IMessageSummary>()
                     : inbox.Fetch(uids, Items);
 
                 var received = new List<MailMessage>();

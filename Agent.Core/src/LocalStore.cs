@@ -790,8 +790,7 @@ public sealed class LocalStore : IDisposable
     {
         // Each pending day is read through Approved, which takes the lock again for each call.
         // Approved reads exactly one day, so days keep the order that PendingDays gives them.
-        var unsent = new List<ApprovedEntry>(PendingDays().Where(p => p.Day != except).SelectMany(p => Approved(p.Day, p.Day)));
-        return [.. unsent];
+        return [.. PendingDays().Where(p => p.Day != except).SelectMany(p => Approved(p.Day, p.Day))];
     }
 
     /// <summary>Project numbers from own entries — for claiming in mail.</summary>
@@ -1200,10 +1199,7 @@ public sealed class LocalStore : IDisposable
     {
         lock (_gate)
         {
-            var suggestions = new List<MailSuggestion>();
-            var open = SuggestionsLocked("state = 'Open'").Where(s => s.IsVisible(today)).OrderByDescending(s => s.Received);
-            suggestions.AddRange(open);
-            return [.. suggestions];
+            return [.. SuggestionsLocked("state = 'Open'").Where(s => s.IsVisible(today)).OrderByDescending(s => s.Received)];
         }
     }
 

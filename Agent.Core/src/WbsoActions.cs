@@ -26,9 +26,8 @@ public static class WbsoActions
         if (decision == true)
         {
             // Yes moves the doubt into the WBSO minutes before clamping.
-            var all = wbsoMinutes + doubtMinutes;
+            wbsoMinutes += doubtMinutes;
             doubtMinutes = 0;
-            wbsoMinutes = all;
         }
         else if (decision == false) doubtMinutes = 0;
 
@@ -46,11 +45,11 @@ public static class WbsoActions
         if (wbso.Length == 0 || wbsoMinutes + doubtMinutes == 0) return "";
 
         // Na een keuze telt de twijfel mee of valt weg; zonder keuze staat hij apart.
-        var wbsoHours = decision == true ? wbsoMinutes + doubtMinutes : wbsoMinutes;
-        var doubtHours = decision is null ? doubtMinutes : 0;
-        return doubtHours > 0
-            ? Strings.DayWbsoDoubt(Hours(wbsoHours), Hours(doubtHours))
-            : Strings.DayWbso(Hours(wbsoHours));
+        var shownWbso = decision == true ? wbsoMinutes + doubtMinutes : wbsoMinutes;
+        var shownDoubt = decision is null ? doubtMinutes : 0;
+        return shownDoubt > 0
+            ? Strings.DayWbsoDoubt(Hours(shownWbso), Hours(shownDoubt))
+            : Strings.DayWbso(Hours(shownWbso));
     }
 
     /// <summary>
